@@ -86,7 +86,7 @@ namespace DDC_Extented
 
                 Thread objAddAllProfiles = new Thread(this.AddAllProfiles);
                 objAddAllProfiles.Start();
-                this._fsWatcherProfile.Path = global::PelneZa.Common.GetCurrentPath.TrimEnd('\\') + "\\Profiles\\";
+                this._fsWatcherProfile.Path = Path.GetFullPath(global::PelneZa.Common.GetCurrentPath.TrimEnd('\\') + "\\Profiles\\");
                 this._fsWatcherProfile.Filter = "*.xml";
                 this.m_SPDBInsertion = new SPSQLInsertion();
                 this.m_ODDBInsertion = new OneDriveSQLInsertion();
@@ -246,7 +246,7 @@ namespace DDC_Extented
         {
             try
             {
-                foreach (var profXml in Directory.EnumerateFiles(((global::PelneZa.Common.GetCurrentPath.TrimEnd('\\')) + "\\Profiles\\"), "*.xml"))
+                foreach (var profXml in Directory.EnumerateFiles(Path.GetFullPath((global::PelneZa.Common.GetCurrentPath.TrimEnd('\\')) + "\\Profiles\\"), "*.xml"))
                 {
                     AddProfile(profXml);
                 }
@@ -881,7 +881,7 @@ namespace DDC_Extented
             }
         }
 
-        public string GetLogicalPathFromSharePath(string UNCPath, string DomainNameWithUserName, string Password, bool bIsFirst = false,bool bIsLocal = false)
+        public static string GetLogicalPathFromSharePath(string UNCPath, string DomainNameWithUserName, string Password, bool bIsFirst = false,bool bIsLocal = false)
         {
             string LogicalPath = String.Empty;
             try
@@ -2834,24 +2834,24 @@ namespace DDC_Extented
                                             tmpListTemplates = tmpListTemplates.Replace("'", "''");
                                             string FilePath = classificationGroup.Key.Replace("'", "''");
 
-                                            string query = "";
+                                            string updateQuery = "";
                                             if (tmpContentType == "" && tmpListTemplates == "" && totalRisklevel == 0 && totalMonetaryValue == 0)
                                             {
-                                                query = "Delete FROM RiskAnalysis Where FilePath = N'" + FilePath + "'";
+                                                updateQuery = "Delete FROM RiskAnalysis Where FilePath = N'" + FilePath + "'";
                                             }
                                             else
                                             {
-                                                query = "UPDATE RiskAnalysis SET ClassificationType = N'" + tmpContentType + "', RiskLevel = " + totalRisklevel + ", MonetaryValue = " + totalMonetaryValue + " ,Count =  " + objPatternCount + " ,Compliance = N'" + tmpListTemplates + "' Where FilePath = N'" + FilePath + "'";
+                                                updateQuery = "UPDATE RiskAnalysis SET ClassificationType = N'" + tmpContentType + "', RiskLevel = " + totalRisklevel + ", MonetaryValue = " + totalMonetaryValue + " ,Count =  " + objPatternCount + " ,Compliance = N'" + tmpListTemplates + "' Where FilePath = N'" + FilePath + "'";
                                             }
-                                            WriteErrorLog("DeClassification", "UpdateQuery :->    " + query);
+                                            WriteErrorLog("DeClassification", "UpdateQuery :->    " + updateQuery);
                                             FileInfo objFileInfoRo = new FileInfo(FilePath_UNC);
                                             if (!objFileInfoRo.IsReadOnly)
                                             {
                                                 lock (this._removedTagsList.Value)
                                                 {
-                                                    if (!_removedTagsList.Value.Contains(query))
+                                                    if (!_removedTagsList.Value.Contains(updateQuery))
                                                     {
-                                                        this._removedTagsList.Value.Enqueue(query);
+                                                        this._removedTagsList.Value.Enqueue(updateQuery);
                                                         break;
 
                                                     }
@@ -2898,7 +2898,7 @@ namespace DDC_Extented
                                                 string PCHK_N = (Convert.ToInt64(PCKH) + 122).ToString();
                                                 string LINox_output = Linout.Replace(PCKH, PCHK_N);
 
-                                                m_ObjLinuxExtAttribute.SetAttribute(objSSHClient, FilePath_UNC, "DATE_SIZE", LINox_output);
+                                                m_ObjLinuxExtAttribute.SetAttribute(objSSHClient, classificationGroup.Key, "DATE_SIZE", LINox_output);
 
                                                 File.SetLastWriteTime(FilePath_UNC, strOr);
                                                 m_ObjLinuxExtAttribute.LinuxSSHClose(objSSHClient);
@@ -3313,7 +3313,7 @@ namespace DDC_Extented
             return strConnString;
         }
 
-        private string GetCentralDbConnString(XMLManager.Profile ObjProfile)
+        internal static string GetCentralDbConnString(XMLManager.Profile ObjProfile)
         {
             string strConnString = string.Empty;
             SqlConnectionStringBuilder objSqlConnectionStringBuilder = new SqlConnectionStringBuilder();

@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Xml;
+using System.Xml.Serialization;
+using DDC_Extented;
+
+namespace DistributionServer
+{
+    public class DistributedClassification
+    {
+        [DllImport("advapi32.DLL", EntryPoint = "LogonUser", SetLastError = true)]
+        public static extern int LogonUser(string lpszUsername,
+                 string lpszDomain, string lpszPassword, int dwLogonType,
+                 int dwLogonProvider, ref IntPtr phToken);
+
+        //The extension of the result files that InsertDataInSQL picks up from the agent folder.
+        public string m_Extension = ".rdc";
+
+        private readonly PInvokeWin32Api m_PInvokeWin32Api = new PInvokeWin32Api();
+
+        //Counts the matches of the profile's patterns in each file, writes the file's lp_ddc, lp_comp and date_size
+        //streams, and the results for RiskAnalysis into one result file: the profile's DBConnectionString,
+        //then a line a file: FilePath, ClassificationType, RiskLevel, MonetaryValue, Count, Compliance.
+        public void ClassifySelected(List<FileInfo> files, XMLManager.Profile profile, int profileId)
+        {
+            List<string> results = new List<string> { profile.DBConnectionString };
+            foreach (FileInfo file in files)
+            {
+                string text = File.ReadAllText(file.FullName);
+                List<PatternDDC> patternList = new List<PatternDDC>();
+                Dictionary<string, List<string>> templatesOfPattern = new Dictionary<string, List<string>>();
+                foreach (XMLManager.Template template in profile.Templates.TemplateList)
+                {
+                    foreach (XMLManager.Pattern pattern in template.Tags.TagList.Where(tag => tag.Patterns != null).SelectMany(tag => tag.Patterns.PatternList))
+                    {
+                        if (!templatesOfPattern.ContainsKey(pattern.Name))
+                        {
+                            int count = string.Equals(pattern.SearchType, "regex", StringComparison.OrdinalIgnoreCase)
+                                ? Regex.Matches(text, pattern.SearchFor).Count
+                                : Regex.Matches(text, Regex.Escape(pattern.SearchFor), RegexOptions.IgnoreCase).Count;
+                            if (count == 0)
+                            {
+                                continue;
+                            }
+                            int riskLevel;
+                            int.TryParse(pattern.RiskLevel, out riskLevel);
+                            patternList.Add(new PatternDDC { Name = pattern.Name, Count = count, RiskLevel = riskLevel });
+                            templatesOfPattern[pattern.Name] = new List<string>();
+                        }
+                        if (!templatesOfPattern[pattern.Name].Contains(template.Name))
+                        {
+                            templatesOfPattern[pattern.Name].Add(template.Name);
+                        }
+                    }
+                }
+
+                List<string> templates = patternList.SelectMany(pattern => templatesOfPattern[pattern.Name]).Distinct().ToList();
+                long riskTotal = patternList.Sum(pattern => (long)pattern.Count * pattern.RiskLevel);
+                long monetaryTotal = patternList.Sum(pattern => (long)pattern.Count * pattern.MonetaryValue);
+                long countTotal = patternList.Sum(pattern => (long)pattern.Count);
+
+                m_PInvokeWin32Api.WriteAlternateStream(file.FullName, "lp_ddc", patternList.Count == 0 ? "<ps></ps>" : Serialize(new PatternCollection { Patterns = patternList.ToArray() }));
+                m_PInvokeWin32Api.WriteAlternateStream(file.FullName, "lp_comp", "<crm><cps>" + string.Concat(templates.Select(template => "<t>" + template + "</t>"))
+                    + "</cps><rlt>" + riskTotal + "</rlt><mvt>" + monetaryTotal + "</mvt><count>" + countTotal + "</count></crm>");
+                m_PInvokeWin32Api.WriteAlternateStream(file.FullName, "date_size", "<PCHK>" + file.LastWriteTimeUtc.Ticks + "</PCHK><SIZE>" + file.Length + "</SIZE>");
+
+                //The file as the requests name it: the logical path on a Windows server, else its share path.
+                string uncPath = @"\\" + string.Join(@"\", file.FullName.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries));
+                string filePath = (string.IsNullOrEmpty(profile.Dataset.Component) || string.Compare(profile.Dataset.Component, "windows", StringComparison.OrdinalIgnoreCase) == 0)
+                    ? DDC_Extented.PelneZa.GetLogicalPathFromSharePath(uncPath, profile.Dataset.Username, profile.Dataset.Password) : uncPath;
+                results.Add(string.Join("\t", filePath, string.Join(" ; ", patternList.Select(pattern => pattern.Name)), riskTotal, monetaryTotal, countTotal, string.Join(" ; ", templates)));
+            }
+
+            string resultFile = Path.Combine(global::PelneZa.Common.GetCurrentPath, profileId + "_" + Guid.NewGuid().ToString("N"));
+            File.WriteAllLines(resultFile + ".part", results);
+            File.Move(resultFile + ".part", resultFile + m_Extension);
+        }
+
+        private static string Serialize(PatternCollection patternCollection)
+        {
+            XmlSerializerNamespaces objXmlSerializerNamespaces = new XmlSerializerNamespaces();
+            objXmlSerializerNamespaces.Add(string.Empty, string.Empty);
+            using (StringWriter stringWriter = new StringWriter())
+            {
+                using (XmlWriter xmlWriter = XmlWriter.Create(stringWriter, new XmlWriterSettings { OmitXmlDeclaration = true }))
+                {
+                    new XmlSerializer(typeof(PatternCollection)).Serialize(xmlWriter, patternCollection, objXmlSerializerNamespaces);
+                }
+                return stringWriter.ToString();
+            }
+        }
+    }
+}
