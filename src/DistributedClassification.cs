@@ -18,7 +18,7 @@ namespace DistributionServer
                  int dwLogonProvider, ref IntPtr phToken);
 
         //The extension of the result files that InsertDataInSQL picks up from the agent folder.
-        public string m_Extension = ".rdc";
+        public string m_Extension;
 
         private readonly PInvokeWin32Api m_PInvokeWin32Api = new PInvokeWin32Api();
 
@@ -27,38 +27,46 @@ namespace DistributionServer
         //then a line a file: FilePath, ClassificationType, RiskLevel, MonetaryValue, Count, Compliance.
         public void ClassifySelected(List<FileInfo> files, XMLManager.Profile profile, int profileId)
         {
+            //The profile's patterns, each with the templates that hold it (Templates -> Tags -> Patterns).
+            var patternsWithTemplates = (profile.Templates == null ? new List<XMLManager.Template>() : profile.Templates.TemplateList)
+                .Where(template => template.Tags != null)
+                .SelectMany(template => template.Tags.TagList.Where(tag => tag.Patterns != null)
+                    .SelectMany(tag => tag.Patterns.PatternList.Select(pattern => new { Template = template.Name, Pattern = pattern })))
+                .GroupBy(item => item.Pattern.Name)
+                .ToList();
+
             List<string> results = new List<string> { profile.DBConnectionString };
             foreach (FileInfo file in files)
             {
-                string text = File.ReadAllText(file.FullName);
-                List<PatternDDC> patternList = new List<PatternDDC>();
-                Dictionary<string, List<string>> templatesOfPattern = new Dictionary<string, List<string>>();
-                foreach (XMLManager.Template template in profile.Templates.TemplateList)
+                string text;
+                try
                 {
-                    foreach (XMLManager.Pattern pattern in template.Tags.TagList.Where(tag => tag.Patterns != null).SelectMany(tag => tag.Patterns.PatternList))
+                    text = File.ReadAllText(file.FullName);
+                }
+                catch (Exception)
+                {
+                    //A file that can't be read gets no classification.
+                    continue;
+                }
+
+                List<PatternDDC> patternList = new List<PatternDDC>();
+                List<string> matchedTemplates = new List<string>();
+                foreach (var patternWithTemplates in patternsWithTemplates)
+                {
+                    XMLManager.Pattern pattern = patternWithTemplates.First().Pattern;
+                    int count = string.Equals(pattern.SearchType, "regex", StringComparison.OrdinalIgnoreCase)
+                        ? Regex.Matches(text, pattern.SearchFor).Count
+                        : Regex.Matches(text, Regex.Escape(pattern.SearchFor), RegexOptions.IgnoreCase).Count;
+                    if (count > 0)
                     {
-                        if (!templatesOfPattern.ContainsKey(pattern.Name))
-                        {
-                            int count = string.Equals(pattern.SearchType, "regex", StringComparison.OrdinalIgnoreCase)
-                                ? Regex.Matches(text, pattern.SearchFor).Count
-                                : Regex.Matches(text, Regex.Escape(pattern.SearchFor), RegexOptions.IgnoreCase).Count;
-                            if (count == 0)
-                            {
-                                continue;
-                            }
-                            int riskLevel;
-                            int.TryParse(pattern.RiskLevel, out riskLevel);
-                            patternList.Add(new PatternDDC { Name = pattern.Name, Count = count, RiskLevel = riskLevel });
-                            templatesOfPattern[pattern.Name] = new List<string>();
-                        }
-                        if (!templatesOfPattern[pattern.Name].Contains(template.Name))
-                        {
-                            templatesOfPattern[pattern.Name].Add(template.Name);
-                        }
+                        int riskLevel;
+                        int.TryParse(pattern.RiskLevel, out riskLevel);
+                        patternList.Add(new PatternDDC { Name = pattern.Name, Count = count, RiskLevel = riskLevel });
+                        matchedTemplates.AddRange(patternWithTemplates.Select(item => item.Template));
                     }
                 }
 
-                List<string> templates = patternList.SelectMany(pattern => templatesOfPattern[pattern.Name]).Distinct().ToList();
+                List<string> templates = matchedTemplates.Distinct().ToList();
                 long riskTotal = patternList.Sum(pattern => (long)pattern.Count * pattern.RiskLevel);
                 long monetaryTotal = patternList.Sum(pattern => (long)pattern.Count * pattern.MonetaryValue);
                 long countTotal = patternList.Sum(pattern => (long)pattern.Count);

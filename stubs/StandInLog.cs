@@ -14,13 +14,10 @@ namespace DDC_Extented
         public static void Write(string folder, string service, string action, string profile, IEnumerable items)
         {
             int call = Interlocked.Increment(ref s_Calls);
-            lock (typeof(StandInLog))
+            foreach (object item in items)
             {
-                foreach (object item in items)
-                {
-                    string fields = string.Join("\t", item.GetType().GetProperties().Select(p => p.Name + "=" + p.GetValue(item, null)));
-                    File.AppendAllText(Path.Combine(folder, service + ".txt"), action + "\tcall=" + call + "\tprofile=" + profile + "\t" + fields + "\n");
-                }
+                string fields = string.Join("\t", item.GetType().GetProperties().Select(p => p.Name + "=" + p.GetValue(item, null)));
+                File.AppendAllText(Path.Combine(folder, service + ".txt"), action + "\tcall=" + call + "\tprofile=" + profile + "\t" + fields + "\n");
             }
         }
 

@@ -51,8 +51,9 @@ namespace PelneZa.Tests
                 agent.Sql("DELETE FROM RiskAnalysis");
                 agent.Start();
 
-                //The agent writes its errors to the database of the profile that it last handed files on.
-                agent.Drop("", "ReclassifyRequestCollection", Reclassify("127.0.0.1", @"D:\Shares\rcmine\a.txt"));
+                //A file that is gone doesn't stop the others. The agent writes its errors to the database of the profile
+                //that it last handed files on.
+                agent.Drop("", "ReclassifyRequestCollection", Reclassify("127.0.0.1", @"D:\Shares\rcmine\gone.txt"), Reclassify("127.0.0.1", @"D:\Shares\rcmine\a.txt"));
                 Agent.WaitFor(() => agent.Sql("SELECT FilePath FROM RiskAnalysis").Count == 1);
 
                 agent.Drop("", "ReclassifyRequestCollection", Reclassify("127.0.0.1", @"D:\Shares\rcother\c.txt"), Reclassify("nosuchserver.invalid", @"D:\Shares\rcmine\d.txt"));
