@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Serialization;
 using DDC_Extented;
+using Renci.SshNet;
 
 namespace DistributionServer
 {
@@ -21,10 +22,11 @@ namespace DistributionServer
         public string m_Extension;
 
         private readonly PInvokeWin32Api m_PInvokeWin32Api = new PInvokeWin32Api();
+        private readonly LinuxExtAttribute m_LinuxExtAttribute = new LinuxExtAttribute();
 
         //Counts the matches of the profile's patterns in each file, writes the file's lp_ddc, lp_comp and date_size
-        //streams, and the results for RiskAnalysis into one result file: the profile's DBConnectionString,
-        //then a line a file: FilePath, ClassificationType, RiskLevel, MonetaryValue, Count, Compliance.
+        //(streams, or on a linux server extended attributes), and the results for RiskAnalysis into one result file:
+        //the profile's DBConnectionString, then a line a file: FilePath, ClassificationType, RiskLevel, MonetaryValue, Count, Compliance.
         public void ClassifySelected(List<FileInfo> files, XMLManager.Profile profile, int profileId)
         {
             //The profile's patterns, each with the templates that hold it (Templates -> Tags -> Patterns).
@@ -71,15 +73,41 @@ namespace DistributionServer
                 long monetaryTotal = patternList.Sum(pattern => (long)pattern.Count * pattern.MonetaryValue);
                 long countTotal = patternList.Sum(pattern => (long)pattern.Count);
 
-                m_PInvokeWin32Api.WriteAlternateStream(file.FullName, "lp_ddc", patternList.Count == 0 ? "<ps></ps>" : Serialize(new PatternCollection { Patterns = patternList.ToArray() }));
-                m_PInvokeWin32Api.WriteAlternateStream(file.FullName, "lp_comp", "<crm><cps>" + string.Concat(templates.Select(template => "<t>" + template + "</t>"))
-                    + "</cps><rlt>" + riskTotal + "</rlt><mvt>" + monetaryTotal + "</mvt><count>" + countTotal + "</count></crm>");
-                m_PInvokeWin32Api.WriteAlternateStream(file.FullName, "date_size", "<PCHK>" + file.LastWriteTimeUtc.Ticks + "</PCHK><SIZE>" + file.Length + "</SIZE>");
+                string lpDdc = patternList.Count == 0 ? "<ps></ps>" : Serialize(new PatternCollection { Patterns = patternList.ToArray() });
+                string lpComp = "<crm><cps>" + string.Concat(templates.Select(template => "<t>" + template + "</t>"))
+                    + "</cps><rlt>" + riskTotal + "</rlt><mvt>" + monetaryTotal + "</mvt><count>" + countTotal + "</count></crm>";
+                string dateSize = "<PCHK>" + file.LastWriteTimeUtc.Ticks + "</PCHK><SIZE>" + file.Length + "</SIZE>";
 
-                //The file as the requests name it: the logical path on a Windows server, else its share path.
-                string uncPath = @"\\" + string.Join(@"\", file.FullName.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries));
-                string filePath = (string.IsNullOrEmpty(profile.Dataset.Component) || string.Compare(profile.Dataset.Component, "windows", StringComparison.OrdinalIgnoreCase) == 0)
-                    ? DDC_Extented.PelneZa.GetLogicalPathFromSharePath(uncPath, profile.Dataset.Username, profile.Dataset.Password) : uncPath;
+                //The file as the requests name it: the logical path on a Windows server, its path on a unix or linux
+                //server (its share's path and the rest of the path), else its share path.
+                string[] parts = file.FullName.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
+                string uncPath = @"\\" + string.Join(@"\", parts);
+                string filePath = uncPath;
+                if (string.IsNullOrEmpty(profile.Dataset.Component) || string.Compare(profile.Dataset.Component, "windows", StringComparison.OrdinalIgnoreCase) == 0)
+                {
+                    filePath = DDC_Extented.PelneZa.GetLogicalPathFromSharePath(uncPath, profile.Dataset.Username, profile.Dataset.Password);
+                }
+                else if (profile.Dataset.Component == "unix" || profile.Dataset.Component == "linux")
+                {
+                    string sharePath = GetNetShares.BuildNetShareEnumList(parts[0]).First(share => string.Equals(share.NetName, parts[1], StringComparison.OrdinalIgnoreCase)).Path;
+                    filePath = sharePath.TrimEnd('/') + "/" + string.Join("/", parts.Skip(2));
+                }
+
+                if (profile.Dataset.Component == "linux")
+                {
+                    //On a linux server the file keeps them as extended attributes, written over SSH at its path there.
+                    SshClient objSshClient = m_LinuxExtAttribute.LinuxSSHConnection(parts[0], profile.Dataset.Username, profile.Dataset.Password);
+                    m_LinuxExtAttribute.SetAttribute(objSshClient, filePath, "lp_ddc", lpDdc);
+                    m_LinuxExtAttribute.SetAttribute(objSshClient, filePath, "lp_comp", lpComp);
+                    m_LinuxExtAttribute.SetAttribute(objSshClient, filePath, "DATE_SIZE", dateSize);
+                    m_LinuxExtAttribute.LinuxSSHClose(objSshClient);
+                }
+                else
+                {
+                    m_PInvokeWin32Api.WriteAlternateStream(file.FullName, "lp_ddc", lpDdc);
+                    m_PInvokeWin32Api.WriteAlternateStream(file.FullName, "lp_comp", lpComp);
+                    m_PInvokeWin32Api.WriteAlternateStream(file.FullName, "date_size", dateSize);
+                }
                 results.Add(string.Join("\t", filePath, string.Join(" ; ", patternList.Select(pattern => pattern.Name)), riskTotal, monetaryTotal, countTotal, string.Join(" ; ", templates)));
             }
 

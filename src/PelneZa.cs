@@ -1181,7 +1181,7 @@ namespace DDC_Extented
                                     {
                                         ReclassifyFilePath = objClassificationDet.FilePath;
                                     }
-                                    string ReclassifyFileFolderPath = Path.GetDirectoryName(ReclassifyFilePath);
+                                    string ReclassifyFileFolderPath = Path.GetDirectoryName(ReclassifyFilePath).Replace('/', '\\');
                                     foreach (FSAShareInfo itr in objFSAShareInfoList)
                                     {
                                         if (IsSameFolderOrSubFolder(itr.SharePath, ReclassifyFileFolderPath))

@@ -48,5 +48,42 @@ namespace PelneZa.Tests
                 Assert.Equal(lastWrite, File.GetLastWriteTime(path));
             }
         }
+
+        [Fact]
+        public void ReclassifyOnUnixAndLinuxServersGivesTheServerPathsThatDeclassifyThenFinds()
+        {
+            //The unix share lies at /export/rcunix on its server; the linux server is this machine, as above.
+            string unixFile = Agent.ShareFile("rcunix", "a.txt", "SSN 123-45-6789. Confidential.");
+            string linuxFile = Agent.ShareFile("rclinux", "a.txt", "Card 4111-1111-1111-1111, SSN 123-45-6789");
+            Run("chmod", "666", linuxFile);
+            using (Agent agent = new Agent("ReclassifyUnixLinux", "127.0.0.1|rcunix|/export/rcunix", "127.0.0.1|rclinux|/127.0.0.1/rclinux"))
+            {
+                agent.WriteProfile("p1.xml", agent.Profile(1, "unix", "DOM\\user", "pw", Agent.Templates, "127.0.0.1", @"\\127.0.0.1\rcunix"));
+                agent.WriteProfile("p2.xml", agent.Profile(2, "linux", "DOM\\" + Agent.SshUser, Agent.SshPasswordEncrypted, Agent.Templates, "127.0.0.1", @"\\127.0.0.1\rclinux"));
+                agent.Sql("DELETE FROM RiskAnalysis");
+                agent.Start();
+
+                agent.Drop("", "ReclassifyRequestCollection", Agent.Request("ProfileId", "1", "FileServer", "127.0.0.1", "FilePath", "export/rcunix/a.txt"),
+                    Agent.Request("ProfileId", "2", "FileServer", "127.0.0.1", "FilePath", "127.0.0.1/rclinux/a.txt"));
+                Agent.WaitFor(() => agent.Sql("SELECT FilePath FROM RiskAnalysis").Count == 2);
+
+                Assert.Equal(new[] { "/127.0.0.1/rclinux/a.txt|CreditCard ; SSN|13|0|2|PCI ; PII", "/export/rcunix/a.txt|SSN ; Confidential|8|0|2|PII" },
+                    agent.Sql("SELECT * FROM RiskAnalysis ORDER BY FilePath").Select(row => string.Join("|", row)));
+                Assert.Equal("<crm><cps><t>PII</t></cps><rlt>8</rlt><mvt>0</mvt><count>2</count></crm>", Agent.Stream(unixFile, "lp_comp"));
+                Assert.Equal("<ps><p><n>CreditCard</n><c>1</c><rl>8</rl><mv>0</mv></p><p><n>SSN</n><c>1</c><rl>5</rl><mv>0</mv></p></ps>", Run("getfattr", "--only-values", "-n", "user.lp_ddc", linuxFile));
+                Assert.Equal("<crm><cps><t>PCI</t><t>PII</t></cps><rlt>13</rlt><mvt>0</mvt><count>2</count></crm>", Run("getfattr", "--only-values", "-n", "user.lp_comp", linuxFile));
+                Assert.StartsWith("<PCHK>", Run("getfattr", "--only-values", "-n", "user.DATE_SIZE", linuxFile));
+                Assert.Null(Agent.Stream(linuxFile, "lp_ddc"));
+
+                agent.Drop("", "DeclassifyRequestCollection", Agent.Request("ProfileId", "1", "FileServer", "127.0.0.1", "FilePath", "/export/rcunix/a.txt", "ContentType", "SSN"),
+                    Agent.Request("ProfileId", "2", "FileServer", "127.0.0.1", "FilePath", "/127.0.0.1/rclinux/a.txt", "ContentType", "SSN"));
+                Agent.WaitFor(() => agent.Sql("SELECT FilePath FROM RiskAnalysis WHERE ClassificationType LIKE '%SSN%'").Count == 0);
+
+                Assert.Equal(new[] { "/127.0.0.1/rclinux/a.txt|CreditCard|8|0|1|PCI", "/export/rcunix/a.txt|Confidential|3|0|1|PII" },
+                    agent.Sql("SELECT * FROM RiskAnalysis ORDER BY FilePath").Select(row => string.Join("|", row)));
+                Assert.Equal("<ps><p><n>Confidential</n><c>1</c><rl>3</rl><mv>0</mv></p></ps>", Agent.Stream(unixFile, "lp_ddc"));
+                Assert.Equal("<ps><p><n>CreditCard</n><c>1</c><rl>8</rl><mv>0</mv></p></ps>", Run("getfattr", "--only-values", "-n", "user.lp_ddc", linuxFile));
+            }
+        }
     }
 }
