@@ -96,7 +96,13 @@ namespace DistributionServer
                 if (profile.Dataset.Component == "linux")
                 {
                     //On a linux server the file keeps them as extended attributes, written over SSH at its path there.
-                    SshClient objSshClient = m_LinuxExtAttribute.LinuxSSHConnection(parts[0], profile.Dataset.Username, profile.Dataset.Password);
+                    string password = profile.Dataset.Password;
+                    try
+                    {
+                        password = global::PelneZa.Common.DecryptString(password);
+                    }
+                    catch (Exception Err) { }
+                    SshClient objSshClient = m_LinuxExtAttribute.LinuxSSHConnection(parts[0], profile.Dataset.Username, password);
                     m_LinuxExtAttribute.SetAttribute(objSshClient, filePath, "lp_ddc", lpDdc);
                     m_LinuxExtAttribute.SetAttribute(objSshClient, filePath, "lp_comp", lpComp);
                     m_LinuxExtAttribute.SetAttribute(objSshClient, filePath, "DATE_SIZE", dateSize);

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace PelneZa.Tests
@@ -59,9 +60,10 @@ namespace PelneZa.Tests
             using (Agent agent = new Agent("ReclassifyUnixLinux", "127.0.0.1|rcunix|/export/rcunix", "127.0.0.1|rclinux|/127.0.0.1/rclinux"))
             {
                 agent.WriteProfile("p1.xml", agent.Profile(1, "unix", "DOM\\user", "pw", Agent.Templates, "127.0.0.1", @"\\127.0.0.1\rcunix"));
-                agent.WriteProfile("p2.xml", agent.Profile(2, "linux", "DOM\\" + Agent.SshUser, Agent.SshPasswordEncrypted, Agent.Templates, "127.0.0.1", @"\\127.0.0.1\rclinux"));
                 agent.Sql("DELETE FROM RiskAnalysis");
                 agent.Start();
+                agent.WriteProfile("p2.xml", agent.Profile(2, "linux", "DOM\\" + Agent.SshUser, Agent.SshPasswordEncrypted, Agent.Templates, "127.0.0.1", @"\\127.0.0.1\rclinux"));
+                Thread.Sleep(3000);
 
                 agent.Drop("", "ReclassifyRequestCollection", Agent.Request("ProfileId", "1", "FileServer", "127.0.0.1", "FilePath", "export/rcunix/a.txt"),
                     Agent.Request("ProfileId", "2", "FileServer", "127.0.0.1", "FilePath", "127.0.0.1/rclinux/a.txt"));
