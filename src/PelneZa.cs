@@ -204,13 +204,16 @@ namespace DDC_Extented
 
                 if (profileAdded != null)
                 {
-                    XMLManager.Profile newProfile =
-                        this._profileInfo.Value.Find(profile => profile.ProfileID == profileAdded.ProfileID);
-
-                    if (newProfile == null)
+                    lock (this._profileInfo.Value)
                     {
-                        this._profileInfo.Value.Add(profileAdded);
-                        this._profileIdVsFileDict.Add(profileFullPath, profileAdded.ProfileID);
+                        XMLManager.Profile newProfile =
+                            this._profileInfo.Value.Find(profile => profile.ProfileID == profileAdded.ProfileID);
+
+                        if (newProfile == null)
+                        {
+                            this._profileInfo.Value.Add(profileAdded);
+                            this._profileIdVsFileDict.Add(profileFullPath, profileAdded.ProfileID);
+                        }
                     }
                 }
             }
@@ -1138,7 +1141,7 @@ namespace DDC_Extented
                                                     int index = ClassificationFilePath.IndexOf(LogicalPath, StringComparison.OrdinalIgnoreCase);
                                                     ReclassifyFilePath = ClassificationFilePath.Remove(index, LogicalPath.Length).Insert(index, SharePath);
                                                 }
-                                                catch (Exception err) {}
+                                                catch (Exception err) { throw; }
                                             }
                                             else
                                             {
@@ -2293,6 +2296,7 @@ namespace DDC_Extented
                 XmlWriterSettings xmlWriterSetting = new XmlWriterSettings();
                 xmlWriterSetting.Indent = false;
                 xmlWriterSetting.NewLineHandling = NewLineHandling.None;
+                WindowsImpersonationContext impersonatedUser = null;
 
                 foreach (var fileServerName in objReclassifySelected.ClassificationDetails.ToList().GroupBy(x => x.FileServer))
                 {
@@ -2300,6 +2304,11 @@ namespace DDC_Extented
 
                     foreach (var classificationGroup in fileServerName.ToList().GroupBy(x => x.FilePath))
                     {
+                        if (impersonatedUser != null)
+                        {
+                            impersonatedUser.Undo();
+                            impersonatedUser = null;
+                        }
                         string strFIlePath = classificationGroup.Key;
                         List<TempVsPattern> tempVsPattern = new List<TempVsPattern>();
                         string strVFixed = string.Empty;
@@ -2530,7 +2539,8 @@ namespace DDC_Extented
                                     if (DistributedClassification.LogonUser(NetUser.Last(), DomainName.TrimEnd('.'), curProfExt.Dataset.Password, 9, 0, ref pExistingTokenHandle) != 0)
                                     {
                                         WindowsIdentity newId = new WindowsIdentity(pExistingTokenHandle);
-                                        WindowsImpersonationContext impersonatedUser = newId.Impersonate();
+                                        new Microsoft.Win32.SafeHandles.SafeAccessTokenHandle(pExistingTokenHandle).Dispose();
+                                        impersonatedUser = newId.Impersonate();
                                         WriteErrorLog("DeClassification", "FolderName : " + s_Name);
                                         Connection.CheckOrCreateConnection(NetUser.First(), NetUser.Last(), curProfExt.Dataset.Password, strFileServer, ref result, s_Name, ref logonCode, ref objErrorDetail);
                                         WriteErrorLog("DeClassification", "Logon code : " + logonCode.ToString());
@@ -2894,19 +2904,18 @@ namespace DDC_Extented
                                             if (m_ComponentType == "linux")
                                             {
                                                 string Linout = m_ObjLinuxExtAttribute.GetAttribute(objSSHClient, classificationGroup.Key, "DATE_SIZE");
-                                                string PCKH = Linout.Substring(Linout.IndexOf("<PCHK>") + 6, Linout.IndexOf("</PCHK>") - 6);
+                                                string PCKH = Linout.Substring(Linout.IndexOf("<PCHK>") + 6, Linout.IndexOf("</PCHK>") - Linout.IndexOf("<PCHK>") - 6);
                                                 string PCHK_N = (Convert.ToInt64(PCKH) + 122).ToString();
                                                 string LINox_output = Linout.Replace(PCKH, PCHK_N);
 
                                                 m_ObjLinuxExtAttribute.SetAttribute(objSSHClient, classificationGroup.Key, "DATE_SIZE", LINox_output);
 
                                                 File.SetLastWriteTime(FilePath_UNC, strOr);
-                                                m_ObjLinuxExtAttribute.LinuxSSHClose(objSSHClient);
                                             }
                                             else
                                             {
                                                 string strOutPut = PInvokeWin32Api.ReadAlternateStream(FilePath_UNC, "date_size");
-                                                string strPCKH = strOutPut.Substring(strOutPut.IndexOf("<PCHK>") + 6, strOutPut.IndexOf("</PCHK>") - 6);
+                                                string strPCKH = strOutPut.Substring(strOutPut.IndexOf("<PCHK>") + 6, strOutPut.IndexOf("</PCHK>") - strOutPut.IndexOf("<PCHK>") - 6);
                                                 string strPCHK_N = (Convert.ToInt64(strPCKH) + 122).ToString();
                                                 string strNewOutput = strOutPut.Replace(strPCKH, strPCHK_N);
                                                 _pInvokeWin32Api.Value.WriteAlternateStream(FilePath_UNC, "date_size", strNewOutput);
@@ -2935,8 +2944,16 @@ namespace DDC_Extented
                                     }
                                 }
                             }
+                            if (m_ComponentType == "linux")
+                            {
+                                m_ObjLinuxExtAttribute.LinuxSSHClose(objSSHClient);
+                            }
                         }
                     }
+                }
+                if (impersonatedUser != null)
+                {
+                    impersonatedUser.Undo();
                 }
             }
         }
@@ -3286,9 +3303,11 @@ namespace DDC_Extented
             string strConnString = string.Empty;
             SqlConnectionStringBuilder objSqlConnectionStringBuilder = new SqlConnectionStringBuilder();
             string DBPath = global::PelneZa.Common.GetCurrentPath + "\\dbinfo.dat";
-            if (m_ObjProfileExt != null)
+            //Before any file-server profile was used, the central database is that of a loaded profile.
+            XMLManager.Profile objProfile = m_ObjProfileExt ?? this._profileInfo.Value.FirstOrDefault();
+            if (objProfile != null)
             {
-                string[] sArray = System.Text.RegularExpressions.Regex.Split(m_ObjProfileExt.DBConnectionString.ToString(), "</");
+                string[] sArray = System.Text.RegularExpressions.Regex.Split(objProfile.DBConnectionString.ToString(), "</");
 
                 string server = System.Linq.Enumerable.LastOrDefault(System.Text.RegularExpressions.Regex.Split(sArray[0], ">"));
                 string database = System.Linq.Enumerable.LastOrDefault(System.Text.RegularExpressions.Regex.Split(sArray[1], ">"));

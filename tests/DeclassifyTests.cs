@@ -15,13 +15,13 @@ namespace PelneZa.Tests
         }
 
         [Theory]
-        [InlineData("windows", @"D:\Shares\dcwindows\a.txt")]
-        [InlineData("netapp", @"\\127.0.0.1\dcnetapp\a.txt")]
-        [InlineData("unix", "/export/dcunix/a.txt")]
-        public void DeclassifyTakesOneContentTypeOffAFileAndTheLastOneOffItsRow(string component, string filePath)
+        [InlineData("windows", @"D:\Shares\dcwindows\a.txt", "<PCHK>4711</PCHK><SIZE>6</SIZE>")]
+        [InlineData("netapp", @"\\127.0.0.1\dcnetapp\a.txt", "<PCHK>4711</PCHK><SIZE>6</SIZE>")]
+        [InlineData("unix", "/export/dcunix/a.txt", "<SIZE>6</SIZE><PCHK>4711</PCHK>")]
+        public void DeclassifyTakesOneContentTypeOffAFileAndTheLastOneOffItsRow(string component, string filePath, string dateSize)
         {
             string share = "dc" + component;
-            string path = Agent.ShareFile(share, "a.txt", "a file", "lp_ddc", TwoTypes, "lp_comp", "<crm></crm>", "date_size", "<PCHK>4711</PCHK><SIZE>6</SIZE>");
+            string path = Agent.ShareFile(share, "a.txt", "a file", "lp_ddc", TwoTypes, "lp_comp", "<crm></crm>", "date_size", dateSize);
             DateTime lastWrite = new DateTime(2020, 5, 6, 7, 8, 9);
             File.SetLastWriteTime(path, lastWrite);
 
@@ -38,7 +38,7 @@ namespace PelneZa.Tests
                 Assert.Equal(new object[] { "CreditCard", 24L, 60L, 3L, "PCI" }, agent.Sql("SELECT ClassificationType, RiskLevel, MonetaryValue, Count, Compliance FROM RiskAnalysis WHERE FilePath = @p0", filePath).Single());
                 Assert.Equal("<ps><p><n>CreditCard</n><c>3</c><rl>8</rl><mv>20</mv></p></ps>", Agent.Stream(path, "lp_ddc"));
                 Assert.Equal("<crm><cps><t>PCI</t></cps><rlt>24</rlt><mvt>60</mvt><count>3</count></crm>", Agent.Stream(path, "lp_comp"));
-                Assert.Equal("<PCHK>4833</PCHK><SIZE>6</SIZE>", Agent.Stream(path, "date_size"));
+                Assert.Equal(dateSize.Replace("4711", "4833"), Agent.Stream(path, "date_size"));
                 Assert.Equal(lastWrite, File.GetLastWriteTime(path));
 
                 agent.Drop("", "DeclassifyRequestCollection", Declassify(filePath, "CreditCard"));

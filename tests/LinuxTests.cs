@@ -25,10 +25,11 @@ namespace PelneZa.Tests
         {
             //The Linux server is this machine: the file's path there is also where its share \\127.0.0.1\lxdocs lies.
             string path = Agent.ShareFile("lxdocs", "a.txt", "a file");
+            string plain = Agent.ShareFile("lxdocs", "b.txt", "a file without attributes");
             //The sshd user writes its attributes; the agent, as root, sees a file that others may write as not read-only.
-            Run("chmod", "666", path);
+            Run("chmod", "666", path, plain);
             Run("setfattr", "-n", "user.lp_ddc", "-v", "<ps><p><n>SSN</n><c>2</c><rl>5</rl><mv>10</mv></p><p><n>CreditCard</n><c>3</c><rl>8</rl><mv>20</mv></p></ps>", path);
-            Run("setfattr", "-n", "user.DATE_SIZE", "-v", "<PCHK>815</PCHK><SIZE>6</SIZE>", path);
+            Run("setfattr", "-n", "user.DATE_SIZE", "-v", "<SIZE>6</SIZE><PCHK>815</PCHK>", path);
             DateTime lastWrite = new DateTime(2021, 1, 2, 3, 4, 5);
             File.SetLastWriteTime(path, lastWrite);
 
@@ -37,16 +38,20 @@ namespace PelneZa.Tests
                 agent.WriteProfile("p1.xml", agent.Profile(1, "linux", "DOM\\" + Agent.SshUser, Agent.SshPasswordEncrypted, Agent.Templates, "127.0.0.1", @"\\127.0.0.1\lxdocs"));
                 agent.Sql("DELETE FROM RiskAnalysis");
                 agent.Sql("INSERT INTO RiskAnalysis (FilePath, ClassificationType, RiskLevel, MonetaryValue, Count, Compliance) VALUES (@p0, 'SSN ; CreditCard', 34, 80, 5, 'PII ; PCI')", path);
+                agent.Sql("INSERT INTO RiskAnalysis (FilePath, ClassificationType, RiskLevel, MonetaryValue, Count, Compliance) VALUES (@p0, 'SSN', 5, 10, 1, 'PII')", plain);
                 agent.Start();
 
-                agent.Drop("", "DeclassifyRequestCollection", Agent.Request("ProfileId", "1", "FileServer", "127.0.0.1", "FilePath", path, "ContentType", "SSN"));
-                Agent.WaitFor(() => agent.Sql("SELECT ClassificationType FROM RiskAnalysis").Single()[0].Equals("CreditCard"));
+                agent.Drop("", "DeclassifyRequestCollection", Agent.Request("ProfileId", "1", "FileServer", "127.0.0.1", "FilePath", path, "ContentType", "SSN"),
+                    Agent.Request("ProfileId", "1", "FileServer", "127.0.0.1", "FilePath", plain, "ContentType", "SSN"));
+                Agent.WaitFor(() => agent.Sql("SELECT ClassificationType FROM RiskAnalysis").Select(row => row[0]).SequenceEqual(new[] { "CreditCard" }));
 
                 Assert.Equal(new object[] { "CreditCard", 24L, 60L, 3L, "PCI" }, agent.Sql("SELECT ClassificationType, RiskLevel, MonetaryValue, Count, Compliance FROM RiskAnalysis").Single());
                 Assert.Equal("<ps><p><n>CreditCard</n><c>3</c><rl>8</rl><mv>20</mv></p></ps>", Run("getfattr", "--only-values", "-n", "user.lp_ddc", path));
                 Assert.Equal("<crm><cps><t>PCI</t></cps><rlt>24</rlt><mvt>60</mvt><count>3</count></crm>", Run("getfattr", "--only-values", "-n", "user.lp_comp", path));
-                Agent.WaitFor(() => Run("getfattr", "--only-values", "-n", "user.DATE_SIZE", path) == "<PCHK>937</PCHK><SIZE>6</SIZE>", 10);
+                Agent.WaitFor(() => Run("getfattr", "--only-values", "-n", "user.DATE_SIZE", path) == "<SIZE>6</SIZE><PCHK>937</PCHK>", 10);
                 Assert.Equal(lastWrite, File.GetLastWriteTime(path));
+                //Each file's SSH connection is closed, that of the file without attributes too: the sshd user has no session left.
+                Agent.WaitFor(() => Run("pgrep", "-u", Agent.SshUser) == "", 10);
             }
         }
 
@@ -61,13 +66,16 @@ namespace PelneZa.Tests
             {
                 agent.WriteProfile("p1.xml", agent.Profile(1, "unix", "DOM\\user", "pw", Agent.Templates, "127.0.0.1", @"\\127.0.0.1\rcunix"));
                 agent.Sql("DELETE FROM RiskAnalysis");
+                agent.Sql("DELETE FROM tblErrorInfo");
                 agent.Start();
                 agent.WriteProfile("p2.xml", agent.Profile(2, "linux", "DOM\\" + Agent.SshUser, Agent.SshPasswordEncrypted, Agent.Templates, "127.0.0.1", @"\\127.0.0.1\rclinux"));
                 Thread.Sleep(3000);
 
                 agent.Drop("", "ReclassifyRequestCollection", Agent.Request("ProfileId", "1", "FileServer", "127.0.0.1", "FilePath", "export/rcunix/a.txt"),
-                    Agent.Request("ProfileId", "2", "FileServer", "127.0.0.1", "FilePath", "127.0.0.1/rclinux/a.txt"));
+                    Agent.Request("ProfileId", "2", "FileServer", "127.0.0.1", "FilePath", "127.0.0.1/rclinux/a.txt"), Agent.Request("ProfileId", "2", "FileServer", "127.0.0.1", "FilePath", "127.0.0.1/elsewhere/a.txt"));
                 Agent.WaitFor(() => agent.Sql("SELECT FilePath FROM RiskAnalysis").Count == 2);
+                //A linux file under none of the server's shares is an error of its own.
+                Assert.Equal(new object[] { "127.0.0.1/elsewhere/a.txt", "Could not reclassify file. Could not resolve network path.", 2L }, agent.Sql("SELECT FilePath, ErrorMessage, ProfileId FROM tblErrorInfo").Single());
 
                 Assert.Equal(new[] { "/127.0.0.1/rclinux/a.txt|CreditCard ; SSN|13|0|2|PCI ; PII", "/export/rcunix/a.txt|SSN ; Confidential|8|0|2|PII" },
                     agent.Sql("SELECT * FROM RiskAnalysis ORDER BY FilePath").Select(row => string.Join("|", row)));
