@@ -994,9 +994,9 @@ namespace DDC_Extented
                             FIlePath = filepath.Key;
 
                             System.DateTime today = System.DateTime.Now;
-                            string iSQLDateTime = today.ToString("yyyy") + "-" + today.ToString("MM") + "-" + today.ToString("dd") + " " + today.ToString("HH") + ":" + today.ToString("mm") + ":" + today.ToString("ss");
+                            string strSQLDateTime = today.ToString("yyyy") + "-" + today.ToString("MM") + "-" + today.ToString("dd") + " " + today.ToString("HH") + ":" + today.ToString("mm") + ":" + today.ToString("ss");
                             string query = string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(FIlePath), "Could not reclassify file. No matching profile found.", iSQLDateTime, "",
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(FIlePath), "Could not reclassify file. No matching profile found.", strSQLDateTime, "",
                                                             EscapeSqlValue(fileServerName.ToList().FirstOrDefault().FileServer), profile.Key, Environment.NewLine);
 
                             ExecuteCommand(query);
@@ -1100,10 +1100,10 @@ namespace DDC_Extented
 
                                 if (objFSAShareInfoList.Count == 0)
                                 {
-                                    DateTime UTCDateTime = DateTime.Now;
-                                    string iSQLDateTime = UTCDateTime.ToString("yyyy") + "-" + UTCDateTime.ToString("MM") + "-" + UTCDateTime.ToString("dd") + " " + UTCDateTime.ToString("HH") + ":" + UTCDateTime.ToString("mm") + ":" + UTCDateTime.ToString("ss");
+                                    DateTime CurrentDateTime = DateTime.Now;
+                                    string strSQLDateTime = CurrentDateTime.ToString("yyyy") + "-" + CurrentDateTime.ToString("MM") + "-" + CurrentDateTime.ToString("dd") + " " + CurrentDateTime.ToString("HH") + ":" + CurrentDateTime.ToString("mm") + ":" + CurrentDateTime.ToString("ss");
                                     string query = string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not reclassify file. Could not resolve network path.", iSQLDateTime, "",
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not reclassify file. Could not resolve network path.", strSQLDateTime, "",
                                                             EscapeSqlValue(classificationGroup.FirstOrDefault().FileServer), profile.Key, Environment.NewLine);
 
                                     ExecuteCommand(query);
@@ -1114,10 +1114,10 @@ namespace DDC_Extented
 
                                     if (!PingIP(strFileServer))
                                     {
-                                        DateTime UTCDateTime = DateTime.Now;
-                                        string iSQLDateTime = UTCDateTime.ToString("yyyy") + "-" + UTCDateTime.ToString("MM") + "-" + UTCDateTime.ToString("dd") + " " + UTCDateTime.ToString("HH") + ":" + UTCDateTime.ToString("mm") + ":" + UTCDateTime.ToString("ss");
+                                        DateTime CurrentDateTime = DateTime.Now;
+                                        string strSQLDateTime = CurrentDateTime.ToString("yyyy") + "-" + CurrentDateTime.ToString("MM") + "-" + CurrentDateTime.ToString("dd") + " " + CurrentDateTime.ToString("HH") + ":" + CurrentDateTime.ToString("mm") + ":" + CurrentDateTime.ToString("ss");
                                         string query = string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(objClassificationDet.FilePath), "Could not reclassify file. Could not resolve network path.", iSQLDateTime, "",
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(objClassificationDet.FilePath), "Could not reclassify file. Could not resolve network path.", strSQLDateTime, "",
                                                             EscapeSqlValue(objClassificationDet.FileServer), profile.Key, Environment.NewLine);
 
                                         ExecuteCommand(query);
@@ -1160,20 +1160,20 @@ namespace DDC_Extented
 
                                             if (err.Message.Contains("The RPC server is unavailable"))
                                             {
-                                                DateTime UTCDateTime = DateTime.Now;
-                                                string iSQLDateTime = UTCDateTime.ToString("yyyy") + "-" + UTCDateTime.ToString("MM") + "-" + UTCDateTime.ToString("dd") + " " + UTCDateTime.ToString("HH") + ":" + UTCDateTime.ToString("mm") + ":" + UTCDateTime.ToString("ss");
+                                                DateTime CurrentDateTime = DateTime.Now;
+                                                string strSQLDateTime = CurrentDateTime.ToString("yyyy") + "-" + CurrentDateTime.ToString("MM") + "-" + CurrentDateTime.ToString("dd") + " " + CurrentDateTime.ToString("HH") + ":" + CurrentDateTime.ToString("mm") + ":" + CurrentDateTime.ToString("ss");
                                                 string query = string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(objClassificationDet.FilePath), "Could not reclassify file. File server is unavailable.", iSQLDateTime, "",
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(objClassificationDet.FilePath), "Could not reclassify file. File server is unavailable.", strSQLDateTime, "",
                                                             EscapeSqlValue(objClassificationDet.FileServer), profile.Key, Environment.NewLine);
 
                                                 ExecuteCommand(query);
                                                 continue;
                                             }
 
-                                            DateTime UTCDateTime1 = DateTime.Now;
-                                            string iSQLDateTime1 = UTCDateTime1.ToString("yyyy") + "-" + UTCDateTime1.ToString("MM") + "-" + UTCDateTime1.ToString("dd") + " " + UTCDateTime1.ToString("HH") + ":" + UTCDateTime1.ToString("mm") + ":" + UTCDateTime1.ToString("ss");
+                                            DateTime CurrentDateTime1 = DateTime.Now;
+                                            string strSQLDateTime1 = CurrentDateTime1.ToString("yyyy") + "-" + CurrentDateTime1.ToString("MM") + "-" + CurrentDateTime1.ToString("dd") + " " + CurrentDateTime1.ToString("HH") + ":" + CurrentDateTime1.ToString("mm") + ":" + CurrentDateTime1.ToString("ss");
                                             string query1 = string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(objClassificationDet.FilePath), "Could not reclassify file. Could not resolve network path.", iSQLDateTime1, "",
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(objClassificationDet.FilePath), "Could not reclassify file. Could not resolve network path.", strSQLDateTime1, "",
                                                             EscapeSqlValue(objClassificationDet.FileServer), profile.Key, Environment.NewLine);
 
                                             ExecuteCommand(query1);
@@ -1228,10 +1228,10 @@ namespace DDC_Extented
                                     {
                                         WriteErrorLog("ReClassification", "bMatchingProfile : " + bMatchingProfile.ToString(), "", true);
                                         WriteErrorLog("ReClassification", "bProfileContainsFolder : " + bProfileContainsFolder.ToString(), "", true);
-                                        DateTime UTCDateTime = DateTime.Now;
-                                        string iSQLDateTime = UTCDateTime.ToString("yyyy") + "-" + UTCDateTime.ToString("MM") + "-" + UTCDateTime.ToString("dd") + " " + UTCDateTime.ToString("HH") + ":" + UTCDateTime.ToString("mm") + ":" + UTCDateTime.ToString("ss");
+                                        DateTime CurrentDateTime = DateTime.Now;
+                                        string strSQLDateTime = CurrentDateTime.ToString("yyyy") + "-" + CurrentDateTime.ToString("MM") + "-" + CurrentDateTime.ToString("dd") + " " + CurrentDateTime.ToString("HH") + ":" + CurrentDateTime.ToString("mm") + ":" + CurrentDateTime.ToString("ss");
                                         string query = string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(objClassificationDet.FilePath), "Could not reclassify file. No matching profile found.", iSQLDateTime, "",
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(objClassificationDet.FilePath), "Could not reclassify file. No matching profile found.", strSQLDateTime, "",
                                                             EscapeSqlValue(objClassificationDet.FileServer), profile.Key, Environment.NewLine);
 
                                         ExecuteCommand(query);
@@ -1272,9 +1272,9 @@ namespace DDC_Extented
                         string FIlePath = classificationGroup.Key;
 
                         System.DateTime today = System.DateTime.Now;
-                        string iSQLDateTime = today.ToString("MM") + "/" + today.ToString("dd") + "/" + today.ToString("yyyy") + " " + today.ToString("HH") + ":" + today.ToString("mm") + ":" + today.ToString("ss");
+                        string strSQLDateTime = today.ToString("MM") + "/" + today.ToString("dd") + "/" + today.ToString("yyyy") + " " + today.ToString("HH") + ":" + today.ToString("mm") + ":" + today.ToString("ss");
                         strErrorMsg += String.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                        VALUES (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', N'{7}') {8}", "RC", Environment.MachineName, EscapeSqlValue(FIlePath), "Could not reclassify file. No matching profile found.", iSQLDateTime, "",
+                                                        VALUES (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', N'{7}') {8}", "RC", Environment.MachineName, EscapeSqlValue(FIlePath), "Could not reclassify file. No matching profile found.", strSQLDateTime, "",
                                                         EscapeSqlValue(profile.FirstOrDefault().FileServer), EscapeSqlValue(profile.Key), Environment.NewLine);
                     }
 
@@ -1936,17 +1936,17 @@ namespace DDC_Extented
         }
 
 
-        private void ExchDeclassify(ExchDeclassifyRequestCollection objReclassifySelected)
+        private void ExchDeclassify(ExchDeclassifyRequestCollection objDeclassifySelected)
         {
             try
             {
-                if (objReclassifySelected != null)
+                if (objDeclassifySelected != null)
                 {
                     XmlWriterSettings xmlWriterSetting = new XmlWriterSettings();
                     xmlWriterSetting.Indent = false;
                     xmlWriterSetting.NewLineHandling = NewLineHandling.None;
 
-                    var profiles = from prof in objReclassifySelected.ClassificationDetails.ToList()
+                    var profiles = from prof in objDeclassifySelected.ClassificationDetails.ToList()
                                    group prof by prof.ProfileId;
 
                     ExchDeclassification objExchDeclassifiction = new ExchDeclassification();
@@ -2007,11 +2007,11 @@ namespace DDC_Extented
                                 if (curFile != null)
                                 {
                                     DateTime dtTmp = DateTime.Now;
-                                    string iTime = dtTmp.ToString("yyyy") + "-" + dtTmp.ToString("MM") + "-" + dtTmp.ToString("dd") + " " + dtTmp.ToString("HH") + ":" + dtTmp.ToString("mm") + ":" + dtTmp.ToString("ss");
+                                    string strTime = dtTmp.ToString("yyyy") + "-" + dtTmp.ToString("MM") + "-" + dtTmp.ToString("dd") + " " + dtTmp.ToString("HH") + ":" + dtTmp.ToString("mm") + ":" + dtTmp.ToString("ss");
                                     string query = string.Format(@"INSERT INTO [tblExchErrorInfo] (ClassifierType, AgentServer, MailPath, ErrorMessage, errorTime, Criticality, ExchangeServer,
                                                                          ProfileId,ItemGUID,Subject,MailboxName,ReservedDateTime)
                                                                          Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7} ,N'{8}',N'{9}',N'{10}',N'{11}') {12}", "DCEX",
-                                                                        Environment.MachineName, EscapeSqlValue(curFile.MailPath), "Could not declassify file. No matching profile found.",iTime,"",EscapeSqlValue(curFile.ExchangeServer), strProfileId,curFile.GUID,EscapeSqlValue(curFile.Subject),EscapeSqlValue(curFile.MailBoxName),curFile.ReceiveDate,Environment.NewLine);
+                                                                        Environment.MachineName, EscapeSqlValue(curFile.MailPath), "Could not declassify file. No matching profile found.",strTime,"",EscapeSqlValue(curFile.ExchangeServer), strProfileId,curFile.GUID,EscapeSqlValue(curFile.Subject),EscapeSqlValue(curFile.MailBoxName),curFile.ReceiveDate,Environment.NewLine);
                                     ExecuteCommand(query);
                                 }                                
                             }
@@ -2095,11 +2095,11 @@ namespace DDC_Extented
                                 if (curFile != null)
                                 {
                                     DateTime dtTmp = DateTime.Now;
-                                    string iTime = dtTmp.ToString("yyyy") + "-" + dtTmp.ToString("MM") + "-" + dtTmp.ToString("dd") + " " + dtTmp.ToString("HH") + ":" + dtTmp.ToString("mm") + ":" + dtTmp.ToString("ss");
+                                    string strTime = dtTmp.ToString("yyyy") + "-" + dtTmp.ToString("MM") + "-" + dtTmp.ToString("dd") + " " + dtTmp.ToString("HH") + ":" + dtTmp.ToString("mm") + ":" + dtTmp.ToString("ss");
                                     string query = string.Format(@"INSERT INTO [tblExchErrorInfo] (ClassifierType, AgentServer, MailPath, ErrorMessage, errorTime, Criticality, ExchangeServer,
                                                                          ProfileId,ItemGUID,Subject,MailboxName,ReservedDateTime)
                                                                          Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7} ,N'{8}',N'{9}',N'{10}',N'{11}') {12}", "DCEX",
-                                                                        Environment.MachineName, EscapeSqlValue(curFile.MailPath), "Could not reclassify file. No matching profile found.", iTime, "", EscapeSqlValue(curFile.ExchangeServer), strProfileId, curFile.GUID, EscapeSqlValue(curFile.Subject), EscapeSqlValue(curFile.MailBoxName), curFile.ReceiveDate, Environment.NewLine);
+                                                                        Environment.MachineName, EscapeSqlValue(curFile.MailPath), "Could not reclassify file. No matching profile found.", strTime, "", EscapeSqlValue(curFile.ExchangeServer), strProfileId, curFile.GUID, EscapeSqlValue(curFile.Subject), EscapeSqlValue(curFile.MailBoxName), curFile.ReceiveDate, Environment.NewLine);
                                     ExecuteCommand(query);
                                 }
                             }
@@ -2275,11 +2275,11 @@ namespace DDC_Extented
                     if (curFile != null)
                     {
                         DateTime dtTmp = DateTime.Now;
-                        string iTime = dtTmp.ToString("yyyy") + "-" + dtTmp.ToString("MM") + "-" + dtTmp.ToString("dd") + " " + dtTmp.ToString("HH") + ":" + dtTmp.ToString("mm") + ":" + dtTmp.ToString("ss");
+                        string strTime = dtTmp.ToString("yyyy") + "-" + dtTmp.ToString("MM") + "-" + dtTmp.ToString("dd") + " " + dtTmp.ToString("HH") + ":" + dtTmp.ToString("mm") + ":" + dtTmp.ToString("ss");
                         string query = string.Format(@"INSERT INTO [tblExchErrorInfo] (ClassifierType, AgentServer, MailPath, ErrorMessage, errorTime, Criticality, ExchangeServer,
                                                                 ProfileId,ItemGUID,Subject,MailboxName,ReservedDateTime)
                                                                 Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7} ,N'{8}',N'{9}',N'{10}',N'{11}') {12}", "DCEX",
-                                                            Environment.MachineName, EscapeSqlValue(curFile.MailPath), EscapeSqlValue(ErrorMSG), iTime, "", EscapeSqlValue(curFile.ExchangeServer), iProfileID, curFile.GUID, EscapeSqlValue(curFile.Subject), EscapeSqlValue(curFile.MailBoxName),curFile.ReceiveDate,Environment.NewLine);
+                                                            Environment.MachineName, EscapeSqlValue(curFile.MailPath), EscapeSqlValue(ErrorMSG), strTime, "", EscapeSqlValue(curFile.ExchangeServer), iProfileID, curFile.GUID, EscapeSqlValue(curFile.Subject), EscapeSqlValue(curFile.MailBoxName),curFile.ReceiveDate,Environment.NewLine);
                         ExecuteCommand(query);
                     }
                 }
@@ -2289,16 +2289,16 @@ namespace DDC_Extented
             }
         }
 
-        private void Declassify(DeclassifyRequestCollection objReclassifySelected)
+        private void Declassify(DeclassifyRequestCollection objDeclassifySelected)
         {
-            if (objReclassifySelected != null)
+            if (objDeclassifySelected != null)
             {
                 XmlWriterSettings xmlWriterSetting = new XmlWriterSettings();
                 xmlWriterSetting.Indent = false;
                 xmlWriterSetting.NewLineHandling = NewLineHandling.None;
                 WindowsImpersonationContext impersonatedUser = null;
 
-                foreach (var fileServerName in objReclassifySelected.ClassificationDetails.ToList().GroupBy(x => x.FileServer))
+                foreach (var fileServerName in objDeclassifySelected.ClassificationDetails.ToList().GroupBy(x => x.FileServer))
                 {
                     string strFileServer = fileServerName.Key;
 
@@ -2311,8 +2311,8 @@ namespace DDC_Extented
                         }
                         string strFIlePath = classificationGroup.Key;
                         List<TempVsPattern> tempVsPattern = new List<TempVsPattern>();
-                        string strVFixed = string.Empty;
-                        bool isVFixed = false;
+                        string strLpComp = string.Empty;
+                        bool hasMonetaryValue = false;
                         string profileId = classificationGroup.FirstOrDefault().ProfileId;
                         int nprofid = Int32.Parse(profileId);
                         var prfExt = this._profileInfo.Value.AsEnumerable().Where(profile => profile.ProfileID == nprofid);
@@ -2347,9 +2347,9 @@ namespace DDC_Extented
                                 string FIlePath = itrFiles.FilePath;
 
                                 System.DateTime today = System.DateTime.Now;
-                                string iSQLDateTime = today.ToString("MM") + "/" + today.ToString("dd") + "/" + today.ToString("yyyy") + " " + today.ToString("HH") + ":" + today.ToString("mm") + ":" + today.ToString("ss");
+                                string strSQLDateTime = today.ToString("MM") + "/" + today.ToString("dd") + "/" + today.ToString("yyyy") + " " + today.ToString("HH") + ":" + today.ToString("mm") + ":" + today.ToString("ss");
                                 strErrorMsg += String.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                        VALUES (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', N'{7}') {8}", "DC", Environment.MachineName, EscapeSqlValue(FIlePath), "Could not declassify file. No matching profile found.", iSQLDateTime, "",
+                                                        VALUES (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', N'{7}') {8}", "DC", Environment.MachineName, EscapeSqlValue(FIlePath), "Could not declassify file. No matching profile found.", strSQLDateTime, "",
                                                         EscapeSqlValue(classificationGroup.FirstOrDefault().FileServer), EscapeSqlValue(itrFiles.ProfileId), Environment.NewLine);
                             }
                             ExecuteCommand(strErrorMsg);
@@ -2369,10 +2369,10 @@ namespace DDC_Extented
                                 {
                                     strFileServer_Name = strFileServer;
                                 }
-                                DateTime UTCDateTime = DateTime.Now;
-                                string iSQLDateTime = UTCDateTime.ToString("yyyy") + "-" + UTCDateTime.ToString("MM") + "-" + UTCDateTime.ToString("dd") + " " + UTCDateTime.ToString("HH") + ":" + UTCDateTime.ToString("mm") + ":" + UTCDateTime.ToString("ss");
+                                DateTime CurrentDateTime = DateTime.Now;
+                                string strSQLDateTime = CurrentDateTime.ToString("yyyy") + "-" + CurrentDateTime.ToString("MM") + "-" + CurrentDateTime.ToString("dd") + " " + CurrentDateTime.ToString("HH") + ":" + CurrentDateTime.ToString("mm") + ":" + CurrentDateTime.ToString("ss");
                                 string query = string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not declassify file. Could not resolve network path.", iSQLDateTime, "",
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not declassify file. Could not resolve network path.", strSQLDateTime, "",
                                                             EscapeSqlValue(strFileServer_Name), profileId, Environment.NewLine);
 
                                 ExecuteCommand(query);
@@ -2402,18 +2402,18 @@ namespace DDC_Extented
                                     WriteErrorLog("DeClassification", "GetFileUncPath : " + err.Message.ToString());
                                     if (err.Message.Contains("The RPC server is unavailable"))
                                     {
-                                        DateTime UTCDateTime = DateTime.Now;
-                                        string iSQLDateTime = UTCDateTime.ToString("yyyy") + "-" + UTCDateTime.ToString("MM") + "-" + UTCDateTime.ToString("dd") + " " + UTCDateTime.ToString("HH") + ":" + UTCDateTime.ToString("mm") + ":" + UTCDateTime.ToString("ss");
+                                        DateTime CurrentDateTime = DateTime.Now;
+                                        string strSQLDateTime = CurrentDateTime.ToString("yyyy") + "-" + CurrentDateTime.ToString("MM") + "-" + CurrentDateTime.ToString("dd") + " " + CurrentDateTime.ToString("HH") + ":" + CurrentDateTime.ToString("mm") + ":" + CurrentDateTime.ToString("ss");
                                         string query = string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not declassify file. File server is unavailable.", iSQLDateTime, "",
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not declassify file. File server is unavailable.", strSQLDateTime, "",
                                                             EscapeSqlValue(strFileServer), profileId, Environment.NewLine);
                                         ExecuteCommand(query);
                                         continue;
                                     }
-                                    DateTime UTCDateTime1 = DateTime.Now;
-                                    string iSQLDateTime1 = UTCDateTime1.ToString("yyyy") + "-" + UTCDateTime1.ToString("MM") + "-" + UTCDateTime1.ToString("dd") + " " + UTCDateTime1.ToString("HH") + ":" + UTCDateTime1.ToString("mm") + ":" + UTCDateTime1.ToString("ss");
+                                    DateTime CurrentDateTime1 = DateTime.Now;
+                                    string strSQLDateTime1 = CurrentDateTime1.ToString("yyyy") + "-" + CurrentDateTime1.ToString("MM") + "-" + CurrentDateTime1.ToString("dd") + " " + CurrentDateTime1.ToString("HH") + ":" + CurrentDateTime1.ToString("mm") + ":" + CurrentDateTime1.ToString("ss");
                                     string query1 = string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not declassify file. Could not resolve network path.", iSQLDateTime1, "",
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not declassify file. Could not resolve network path.", strSQLDateTime1, "",
                                                             EscapeSqlValue(strFileServer), profileId, Environment.NewLine);
 
                                     ExecuteCommand(query1);
@@ -2440,10 +2440,10 @@ namespace DDC_Extented
                                 }
                                 catch (Exception Err)
                                 {
-                                    DateTime UTCDateTime = DateTime.Now;
-                                    string iSQLDateTime = UTCDateTime.ToString("yyyy") + "-" + UTCDateTime.ToString("MM") + "-" + UTCDateTime.ToString("dd") + " " + UTCDateTime.ToString("HH") + ":" + UTCDateTime.ToString("mm") + ":" + UTCDateTime.ToString("ss");
+                                    DateTime CurrentDateTime = DateTime.Now;
+                                    string strSQLDateTime = CurrentDateTime.ToString("yyyy") + "-" + CurrentDateTime.ToString("MM") + "-" + CurrentDateTime.ToString("dd") + " " + CurrentDateTime.ToString("HH") + ":" + CurrentDateTime.ToString("mm") + ":" + CurrentDateTime.ToString("ss");
                                     string query = string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not declassify file. Could not resolve network path.", iSQLDateTime, "",
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not declassify file. Could not resolve network path.", strSQLDateTime, "",
                                                             EscapeSqlValue(strFileServer), profileId, Environment.NewLine);
                                     ExecuteCommand(query);
                                     continue;
@@ -2456,10 +2456,10 @@ namespace DDC_Extented
                             try
                             {
                                 string s_Name = "";
-                                string s_Diff = strFIlePath;
-                                if (s_Diff.StartsWith(@"\\"))
+                                string s_SharePath = strFIlePath;
+                                if (s_SharePath.StartsWith(@"\\"))
                                 {
-                                    string[] s_Path = s_Diff.TrimStart('\\').Split('\\');
+                                    string[] s_Path = s_SharePath.TrimStart('\\').Split('\\');
 
                                     for (int i_Index = 1; i_Index < s_Path.Count(); i_Index++)
                                     {
@@ -2475,7 +2475,7 @@ namespace DDC_Extented
                                 }
                                 else
                                 {
-                                    s_Name = s_Diff;
+                                    s_Name = s_SharePath;
                                 }
 
 
@@ -2503,13 +2503,13 @@ namespace DDC_Extented
                                 bool bIsMakeConnection = false;
                                 try
                                 {
-                                    if (System.IO.Directory.Exists(s_Diff))
+                                    if (System.IO.Directory.Exists(s_SharePath))
                                     {
-                                        WriteErrorLog("DeClassification", "Do not make Connection : " + s_Diff);
+                                        WriteErrorLog("DeClassification", "Do not make Connection : " + s_SharePath);
                                     }
                                     else
                                     {
-                                        WriteErrorLog("DeClassification", "Make Connection : " + s_Diff);
+                                        WriteErrorLog("DeClassification", "Make Connection : " + s_SharePath);
                                         bIsMakeConnection = true;
                                     }
                                 }
@@ -2554,10 +2554,10 @@ namespace DDC_Extented
                                             case 71:
                                                 break;
                                             default:
-                                                DateTime UTCDateTime = DateTime.Now;
-                                                string iSQLDateTime = UTCDateTime.ToString("yyyy") + "-" + UTCDateTime.ToString("MM") + "-" + UTCDateTime.ToString("dd") + " " + UTCDateTime.ToString("HH") + ":" + UTCDateTime.ToString("mm") + ":" + UTCDateTime.ToString("ss");
+                                                DateTime CurrentDateTime = DateTime.Now;
+                                                string strSQLDateTime = CurrentDateTime.ToString("yyyy") + "-" + CurrentDateTime.ToString("MM") + "-" + CurrentDateTime.ToString("dd") + " " + CurrentDateTime.ToString("HH") + ":" + CurrentDateTime.ToString("mm") + ":" + CurrentDateTime.ToString("ss");
                                                 string query = string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not declassify file. Could not resolve network path.", iSQLDateTime, "",
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not declassify file. Could not resolve network path.", strSQLDateTime, "",
                                                             EscapeSqlValue(strFileServer), profileId, Environment.NewLine);
 
                                                 ExecuteCommand(query);
@@ -2569,10 +2569,10 @@ namespace DDC_Extented
                             }
                             catch (Exception Err1)
                             {
-                                DateTime UTCDateTime = DateTime.Now;
-                                string iSQLDateTime = UTCDateTime.ToString("yyyy") + "-" + UTCDateTime.ToString("MM") + "-" + UTCDateTime.ToString("dd") + " " + UTCDateTime.ToString("HH") + ":" + UTCDateTime.ToString("mm") + ":" + UTCDateTime.ToString("ss");
+                                DateTime CurrentDateTime = DateTime.Now;
+                                string strSQLDateTime = CurrentDateTime.ToString("yyyy") + "-" + CurrentDateTime.ToString("MM") + "-" + CurrentDateTime.ToString("dd") + " " + CurrentDateTime.ToString("HH") + ":" + CurrentDateTime.ToString("mm") + ":" + CurrentDateTime.ToString("ss");
                                 string query = string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not declassify file. File server is unavailable.", iSQLDateTime, "",
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not declassify file. File server is unavailable.", strSQLDateTime, "",
                                                             EscapeSqlValue(strFileServer), profileId, Environment.NewLine);
                                 ExecuteCommand(query);
                                 WriteErrorLog("DeClassification", "Logon Error : " + Err1.Message.ToString());
@@ -2593,12 +2593,12 @@ namespace DDC_Extented
                                     bool bIsReadOnly = objFileInfo.IsReadOnly;
                                     if (!System.IO.File.Exists(FilePath_UNC))
                                     {
-                                        string strErrorMsg = classificationGroup.Key.Replace("'", "''");
+                                        string strEscapedFilePath = classificationGroup.Key.Replace("'", "''");
 
-                                        DateTime UTCDateTime = DateTime.Now;
-                                        string iSQLDateTime = UTCDateTime.ToString("yyyy") + "-" + UTCDateTime.ToString("MM") + "-" + UTCDateTime.ToString("dd") + " " + UTCDateTime.ToString("HH") + ":" + UTCDateTime.ToString("mm") + ":" + UTCDateTime.ToString("ss");
+                                        DateTime CurrentDateTime = DateTime.Now;
+                                        string strSQLDateTime = CurrentDateTime.ToString("yyyy") + "-" + CurrentDateTime.ToString("MM") + "-" + CurrentDateTime.ToString("dd") + " " + CurrentDateTime.ToString("HH") + ":" + CurrentDateTime.ToString("mm") + ":" + CurrentDateTime.ToString("ss");
                                         string query = string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, strErrorMsg, "Could not declassify file. Selected file could not be found.", iSQLDateTime, "",
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, strEscapedFilePath, "Could not declassify file. Selected file could not be found.", strSQLDateTime, "",
                                                             EscapeSqlValue(strFileServer), profileId, Environment.NewLine);
                                         ExecuteCommand(query);
                                         DeleteInsensitiveFile(classificationGroup.Key);
@@ -2608,29 +2608,29 @@ namespace DDC_Extented
                                 }
                                 catch (Exception Err)
                                 {
-                                    DateTime UTCDateTime = DateTime.Now;
-                                    string iSQLDateTime = UTCDateTime.ToString("yyyy") + "-" + UTCDateTime.ToString("MM") + "-" + UTCDateTime.ToString("dd") + " " + UTCDateTime.ToString("HH") + ":" + UTCDateTime.ToString("mm") + ":" + UTCDateTime.ToString("ss");
+                                    DateTime CurrentDateTime = DateTime.Now;
+                                    string strSQLDateTime = CurrentDateTime.ToString("yyyy") + "-" + CurrentDateTime.ToString("MM") + "-" + CurrentDateTime.ToString("dd") + " " + CurrentDateTime.ToString("HH") + ":" + CurrentDateTime.ToString("mm") + ":" + CurrentDateTime.ToString("ss");
                                     string query = string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not declassify file. Access to the path is denied.", iSQLDateTime, "",
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not declassify file. Access to the path is denied.", strSQLDateTime, "",
                                                             EscapeSqlValue(strFileServer), profileId, Environment.NewLine);
                                     ExecuteCommand(query);
                                     WriteErrorLog("DeClassification", "File Path 1 : " + FilePath_UNC);
                                     continue;
                                 }
                             }
-                            string strVF = "";
+                            string strLpDdc = "";
                             SshClient objSSHClient = null;
                             if (m_ComponentType == "linux")
                             {
                                 objSSHClient = m_ObjLinuxExtAttribute.LinuxSSHConnection(m_LinuxIP, m_LinuxUserWithDomainName, m_LinuxPassword);
-                                strVF = m_ObjLinuxExtAttribute.GetAttribute(objSSHClient, classificationGroup.Key, "lp_ddc");
+                                strLpDdc = m_ObjLinuxExtAttribute.GetAttribute(objSSHClient, classificationGroup.Key, "lp_ddc");
                             }
                             else
                             {
-                                strVF = PInvokeWin32Api.ReadAlternateStream(FilePath_UNC, "lp_ddc");
+                                strLpDdc = PInvokeWin32Api.ReadAlternateStream(FilePath_UNC, "lp_ddc");
                             }
-                            WriteErrorLog("DeClassification", strVF);
-                            if (strVF == "<ps></ps>")
+                            WriteErrorLog("DeClassification", strLpDdc);
+                            if (strLpDdc == "<ps></ps>")
                             {
                                 string query = "Delete FROM RiskAnalysis Where FilePath = N'" + EscapeSqlValue(classificationGroup.Key) + "'";
 
@@ -2643,7 +2643,7 @@ namespace DDC_Extented
                                 var strOr = System.IO.File.GetLastWriteTime(FilePath_UNC);
                                 bool bIsSqlCom = false;
 
-                                if (strVF == string.Empty || strVF.Equals("ReadFile() returned true but read zero bytes"))
+                                if (strLpDdc == string.Empty || strLpDdc.Equals("ReadFile() returned true but read zero bytes"))
                                 {
                                     foreach (var itrFiles in classificationGroup.ToList())
                                     {
@@ -2664,12 +2664,12 @@ namespace DDC_Extented
                                     {
                                         try
                                         {
-                                            if (strVF.Contains("cannot find the file"))
+                                            if (strLpDdc.Contains("cannot find the file"))
                                             {
-                                                DateTime UTCDateTime = DateTime.Now;
-                                                string iSQLDateTime = UTCDateTime.ToString("yyyy") + "-" + UTCDateTime.ToString("MM") + "-" + UTCDateTime.ToString("dd") + " " + UTCDateTime.ToString("HH") + ":" + UTCDateTime.ToString("mm") + ":" + UTCDateTime.ToString("ss");
+                                                DateTime CurrentDateTime = DateTime.Now;
+                                                string strSQLDateTime = CurrentDateTime.ToString("yyyy") + "-" + CurrentDateTime.ToString("MM") + "-" + CurrentDateTime.ToString("dd") + " " + CurrentDateTime.ToString("HH") + ":" + CurrentDateTime.ToString("mm") + ":" + CurrentDateTime.ToString("ss");
                                                 string query = string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(itrFiles.FilePath), "Could not declassify file. Access to the path is denied.", iSQLDateTime, "",
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(itrFiles.FilePath), "Could not declassify file. Access to the path is denied.", strSQLDateTime, "",
                                                             EscapeSqlValue(strFileServer), profileId, Environment.NewLine);
                                                 ExecuteCommand(query);
                                                 continue;
@@ -2684,10 +2684,10 @@ namespace DDC_Extented
                                                 }
                                                 if (!File.Exists(FilePath_UNC))
                                                 {
-                                                    DateTime UTCDateTime = DateTime.Now;
-                                                    string iSQLDateTime = UTCDateTime.ToString("yyyy") + "-" + UTCDateTime.ToString("MM") + "-" + UTCDateTime.ToString("dd") + " " + UTCDateTime.ToString("HH") + ":" + UTCDateTime.ToString("mm") + ":" + UTCDateTime.ToString("ss");
+                                                    DateTime CurrentDateTime = DateTime.Now;
+                                                    string strSQLDateTime = CurrentDateTime.ToString("yyyy") + "-" + CurrentDateTime.ToString("MM") + "-" + CurrentDateTime.ToString("dd") + " " + CurrentDateTime.ToString("HH") + ":" + CurrentDateTime.ToString("mm") + ":" + CurrentDateTime.ToString("ss");
                                                     string query = string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(itrFiles.FilePath), "Could not declassify file. Selected file could not be found.", iSQLDateTime, "",
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(itrFiles.FilePath), "Could not declassify file. Selected file could not be found.", strSQLDateTime, "",
                                                             EscapeSqlValue(strFileServer), profileId, Environment.NewLine);
                                                     ExecuteCommand(query);
                                                     DeleteInsensitiveFile(itrFiles.FilePath);
@@ -2695,17 +2695,17 @@ namespace DDC_Extented
                                                     continue;
                                                 }
                                             }
-                                            XmlSerializer xmlSerializerFremPatternCollection = new XmlSerializer(typeof(PatternCollection));
+                                            XmlSerializer xmlSerializerPatternCollection = new XmlSerializer(typeof(PatternCollection));
                                             PatternCollection objPatternCollection = null;
-                                            using (StringReader textReader = new StringReader(strVF))
+                                            using (StringReader textReader = new StringReader(strLpDdc))
                                             {
-                                                objPatternCollection = (PatternCollection)xmlSerializerFremPatternCollection.Deserialize(textReader);
+                                                objPatternCollection = (PatternCollection)xmlSerializerPatternCollection.Deserialize(textReader);
                                                 if (textReader.ReadToEnd().Contains("cannot find the file"))
                                                 {
-                                                    DateTime UTCDateTime = DateTime.Now;
-                                                    string iSQLDateTime = UTCDateTime.ToString("yyyy") + "-" + UTCDateTime.ToString("MM") + "-" + UTCDateTime.ToString("dd") + " " + UTCDateTime.ToString("HH") + ":" + UTCDateTime.ToString("mm") + ":" + UTCDateTime.ToString("ss");
+                                                    DateTime CurrentDateTime = DateTime.Now;
+                                                    string strSQLDateTime = CurrentDateTime.ToString("yyyy") + "-" + CurrentDateTime.ToString("MM") + "-" + CurrentDateTime.ToString("dd") + " " + CurrentDateTime.ToString("HH") + ":" + CurrentDateTime.ToString("mm") + ":" + CurrentDateTime.ToString("ss");
                                                     string query = string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(itrFiles.FilePath), "Could not declassify file. Access to the path is denied.", iSQLDateTime, "",
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(itrFiles.FilePath), "Could not declassify file. Access to the path is denied.", strSQLDateTime, "",
                                                             EscapeSqlValue(strFileServer), profileId, Environment.NewLine);
                                                     ExecuteCommand(query);
                                                     continue;
@@ -2714,14 +2714,14 @@ namespace DDC_Extented
 
                                             if (m_ComponentType == "linux")
                                             {
-                                                isVFixed = m_ObjLinuxExtAttribute.GetAttribute(objSSHClient, classificationGroup.Key, "lp_ddc").Contains("<mv>");
+                                                hasMonetaryValue = m_ObjLinuxExtAttribute.GetAttribute(objSSHClient, classificationGroup.Key, "lp_ddc").Contains("<mv>");
                                             }
                                             else
                                             {
-                                                isVFixed = PInvokeWin32Api.ReadAlternateStream(FilePath_UNC, "lp_ddc").Contains("<mv>");
+                                                hasMonetaryValue = PInvokeWin32Api.ReadAlternateStream(FilePath_UNC, "lp_ddc").Contains("<mv>");
                                             }
 
-                                            if (curProfExt.Templates != null & isVFixed)
+                                            if (curProfExt.Templates != null & hasMonetaryValue)
                                             {
                                                 for (int j = 0; j < curProfExt.Templates.TemplateList.Count(); j++)
                                                 {
@@ -2760,37 +2760,37 @@ namespace DDC_Extented
                                                     apPatternList = apPatternList.Where(x => !x.Name.Equals(objClassificationDet.ContentType, System.StringComparison.OrdinalIgnoreCase)).ToList();
                                                 }
 
-                                                if (isVFixed)
+                                                if (hasMonetaryValue)
                                                 {
-                                                    strVFixed = string.Empty;
-                                                    strVFixed = "<crm><cps>";
+                                                    strLpComp = string.Empty;
+                                                    strLpComp = "<crm><cps>";
                                                     long n_Rlevel = 0, n_Mvalue = 0, Totalcount = 0;
-                                                    List<string> List_Of_V = new List<string>();
+                                                    List<string> List_Of_Templates = new List<string>();
                                                     if (apPatternList.Count != 0)
                                                     {
                                                         foreach (PatternDDC objPatternDDC in apPatternList)
                                                         {
-                                                            string s_ForIsV = string.Empty;
-                                                            foreach (TempVsPattern VV in tempVsPattern)
+                                                            string s_Templates = string.Empty;
+                                                            foreach (TempVsPattern itrTempVsPattern in tempVsPattern)
                                                             {
-                                                                if (VV.Pattern.Contains(objPatternDDC.Name))
+                                                                if (itrTempVsPattern.Pattern.Contains(objPatternDDC.Name))
                                                                 {
-                                                                    s_ForIsV = s_ForIsV + VV.Temp + ", ";
-                                                                    if (!List_Of_V.Contains(VV.Temp))
+                                                                    s_Templates = s_Templates + itrTempVsPattern.Temp + ", ";
+                                                                    if (!List_Of_Templates.Contains(itrTempVsPattern.Temp))
                                                                     {
-                                                                        List_Of_V.Add(VV.Temp);
-                                                                        strVFixed = strVFixed + "<t>" + VV.Temp + "</t>";
+                                                                        List_Of_Templates.Add(itrTempVsPattern.Temp);
+                                                                        strLpComp = strLpComp + "<t>" + itrTempVsPattern.Temp + "</t>";
                                                                     }
                                                                 }
                                                             }
-                                                            s_ForIsV = s_ForIsV.TrimEnd(' ');
-                                                            s_ForIsV = s_ForIsV.TrimEnd(',');
-                                                            objPatternDDC.Templates = s_ForIsV;
+                                                            s_Templates = s_Templates.TrimEnd(' ');
+                                                            s_Templates = s_Templates.TrimEnd(',');
+                                                            objPatternDDC.Templates = s_Templates;
                                                             n_Mvalue = n_Mvalue + Convert.ToInt64(objPatternDDC.MonetaryValue) * objPatternDDC.Count;
                                                             n_Rlevel = n_Rlevel + Convert.ToInt64(objPatternDDC.RiskLevel) * objPatternDDC.Count;
                                                             Totalcount = Totalcount + objPatternDDC.Count;
                                                         }
-                                                        strVFixed = strVFixed + "</cps><rlt>" + n_Rlevel.ToString() + "</rlt><mvt>" + n_Mvalue.ToString() + "</mvt><count>" + Totalcount.ToString() + "</count></crm>";
+                                                        strLpComp = strLpComp + "</cps><rlt>" + n_Rlevel.ToString() + "</rlt><mvt>" + n_Mvalue.ToString() + "</mvt><count>" + Totalcount.ToString() + "</count></crm>";
                                                     }
                                                 }
 
@@ -2801,14 +2801,14 @@ namespace DDC_Extented
                                                     System.Xml.XmlWriter xmlWriter1 = XmlWriter.Create(stringWriter1, xmlWriterSetting);
                                                     XmlSerializerNamespaces objXmlSerializerNamespaces = new XmlSerializerNamespaces();
                                                     objXmlSerializerNamespaces.Add(string.Empty, string.Empty);
-                                                    xmlSerializerFremPatternCollection.Serialize(xmlWriter1, objPatternCollection);
+                                                    xmlSerializerPatternCollection.Serialize(xmlWriter1, objPatternCollection);
 
-                                                    strVF = stringWriter1.ToString();
-                                                    strVF = stringWriter1.ToString().Replace("xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"", "").Replace("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", "").Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>", "").Replace("<ps  >", "<ps>").Trim();
-                                                    while (strVF.Contains("<pr>"))
+                                                    strLpDdc = stringWriter1.ToString();
+                                                    strLpDdc = stringWriter1.ToString().Replace("xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"", "").Replace("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", "").Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>", "").Replace("<ps  >", "<ps>").Trim();
+                                                    while (strLpDdc.Contains("<pr>"))
                                                     {
-                                                        int iIndex = strVF.IndexOf("<pr>");
-                                                        strVF = strVF.Remove(iIndex, strVF.IndexOf("</pr>") - iIndex + 5);
+                                                        int iIndex = strLpDdc.IndexOf("<pr>");
+                                                        strLpDdc = strLpDdc.Remove(iIndex, strLpDdc.IndexOf("</pr>") - iIndex + 5);
                                                     }
                                                 }
                                             }
@@ -2817,7 +2817,7 @@ namespace DDC_Extented
                                             string tmpcount = "", tmpMonetaryValue = "", tmpRisklevel = "";
                                             string tmpListPatterns = "", tmpListTemplates = "";
                                             List<string> tmpTemplatesList = new List<string>();
-                                            List<string> String_Found_TemplateRTP = new List<string>();
+                                            List<string> String_Found_Templates = new List<string>();
                                             foreach (PatternDDC objPatternDDC in objPatternCollection.Patterns)
                                             {
                                                 objPatternCount += objPatternDDC.Count;
@@ -2827,13 +2827,13 @@ namespace DDC_Extented
                                                 tmpcount = tmpcount + " ; " + objPatternDDC.Count.ToString();
                                                 tmpMonetaryValue = tmpMonetaryValue + " ; " + objPatternDDC.MonetaryValue;
                                                 tmpRisklevel = tmpRisklevel + " ; " + objPatternDDC.RiskLevel.ToString();
-                                                string[] Efg = objPatternDDC.Templates.Split(',');
-                                                String_Found_TemplateRTP.AddRange(Efg);
+                                                string[] arrTemplates = objPatternDDC.Templates.Split(',');
+                                                String_Found_Templates.AddRange(arrTemplates);
                                                 tmpListTemplates = tmpListTemplates + ";" + objPatternDDC.Templates;
                                             }
                                             char[] spliter = { ';', ' ' };
 
-                                            tmpTemplatesList.AddRange(String_Found_TemplateRTP.Distinct());
+                                            tmpTemplatesList.AddRange(String_Found_Templates.Distinct());
                                             tmpContentType = tmpContentType.TrimStart(spliter);
                                             tmpcount = tmpcount.TrimStart(spliter);
                                             tmpMonetaryValue = tmpMonetaryValue.TrimStart(spliter);
@@ -2881,43 +2881,43 @@ namespace DDC_Extented
                                         {
                                             if (m_ComponentType == "linux")
                                             {
-                                                m_ObjLinuxExtAttribute.SetAttribute(objSSHClient, classificationGroup.Key, "lp_ddc", strVF);
+                                                m_ObjLinuxExtAttribute.SetAttribute(objSSHClient, classificationGroup.Key, "lp_ddc", strLpDdc);
 
-                                                if (isVFixed)
+                                                if (hasMonetaryValue)
                                                 {
-                                                    m_ObjLinuxExtAttribute.SetAttribute(objSSHClient, classificationGroup.Key, "lp_comp", strVFixed);
+                                                    m_ObjLinuxExtAttribute.SetAttribute(objSSHClient, classificationGroup.Key, "lp_comp", strLpComp);
                                                 }
 
 
                                             }
                                             else
                                             {
-                                                _pInvokeWin32Api.Value.WriteAlternateStream(FilePath_UNC, "lp_ddc", strVF);
+                                                _pInvokeWin32Api.Value.WriteAlternateStream(FilePath_UNC, "lp_ddc", strLpDdc);
 
-                                                if (isVFixed)
+                                                if (hasMonetaryValue)
                                                 {
-                                                    _pInvokeWin32Api.Value.WriteAlternateStream(FilePath_UNC, "lp_comp", strVFixed);
+                                                    _pInvokeWin32Api.Value.WriteAlternateStream(FilePath_UNC, "lp_comp", strLpComp);
                                                 }
 
                                             }
 
                                             if (m_ComponentType == "linux")
                                             {
-                                                string Linout = m_ObjLinuxExtAttribute.GetAttribute(objSSHClient, classificationGroup.Key, "DATE_SIZE");
-                                                string PCKH = Linout.Substring(Linout.IndexOf("<PCHK>") + 6, Linout.IndexOf("</PCHK>") - Linout.IndexOf("<PCHK>") - 6);
-                                                string PCHK_N = (Convert.ToInt64(PCKH) + 122).ToString();
-                                                string LINox_output = Linout.Replace(PCKH, PCHK_N);
+                                                string LinuxOutput = m_ObjLinuxExtAttribute.GetAttribute(objSSHClient, classificationGroup.Key, "DATE_SIZE");
+                                                string PCHK = LinuxOutput.Substring(LinuxOutput.IndexOf("<PCHK>") + 6, LinuxOutput.IndexOf("</PCHK>") - LinuxOutput.IndexOf("<PCHK>") - 6);
+                                                string PCHK_N = (Convert.ToInt64(PCHK) + 122).ToString();
+                                                string NewLinuxOutput = LinuxOutput.Replace(PCHK, PCHK_N);
 
-                                                m_ObjLinuxExtAttribute.SetAttribute(objSSHClient, classificationGroup.Key, "DATE_SIZE", LINox_output);
+                                                m_ObjLinuxExtAttribute.SetAttribute(objSSHClient, classificationGroup.Key, "DATE_SIZE", NewLinuxOutput);
 
                                                 File.SetLastWriteTime(FilePath_UNC, strOr);
                                             }
                                             else
                                             {
                                                 string strOutPut = PInvokeWin32Api.ReadAlternateStream(FilePath_UNC, "date_size");
-                                                string strPCKH = strOutPut.Substring(strOutPut.IndexOf("<PCHK>") + 6, strOutPut.IndexOf("</PCHK>") - strOutPut.IndexOf("<PCHK>") - 6);
-                                                string strPCHK_N = (Convert.ToInt64(strPCKH) + 122).ToString();
-                                                string strNewOutput = strOutPut.Replace(strPCKH, strPCHK_N);
+                                                string strPCHK = strOutPut.Substring(strOutPut.IndexOf("<PCHK>") + 6, strOutPut.IndexOf("</PCHK>") - strOutPut.IndexOf("<PCHK>") - 6);
+                                                string strPCHK_N = (Convert.ToInt64(strPCHK) + 122).ToString();
+                                                string strNewOutput = strOutPut.Replace(strPCHK, strPCHK_N);
                                                 _pInvokeWin32Api.Value.WriteAlternateStream(FilePath_UNC, "date_size", strNewOutput);
 
                                                 File.SetLastWriteTime(FilePath_UNC, strOr);
@@ -2928,18 +2928,18 @@ namespace DDC_Extented
                                         }
                                         catch (Exception Err)
                                         {
-                                            string sharpath1 = "";
-                                            DateTime UTCDateTime = DateTime.Now;
-                                            string iSQLDateTime = UTCDateTime.ToString("yyyy") + "-" + UTCDateTime.ToString("MM") + "-" + UTCDateTime.ToString("dd") + " " + UTCDateTime.ToString("HH") + ":" + UTCDateTime.ToString("mm") + ":" + UTCDateTime.ToString("ss");
-                                            string Emailerrormessage1 = Err.Message.Replace(FilePath_UNC, classificationGroup.Key).Replace("'", "''");
-                                            if (Emailerrormessage1.Contains("Access to the path"))
+                                            string strErrorQuery = "";
+                                            DateTime CurrentDateTime = DateTime.Now;
+                                            string strSQLDateTime = CurrentDateTime.ToString("yyyy") + "-" + CurrentDateTime.ToString("MM") + "-" + CurrentDateTime.ToString("dd") + " " + CurrentDateTime.ToString("HH") + ":" + CurrentDateTime.ToString("mm") + ":" + CurrentDateTime.ToString("ss");
+                                            string strErrorMessage = Err.Message.Replace(FilePath_UNC, classificationGroup.Key).Replace("'", "''");
+                                            if (strErrorMessage.Contains("Access to the path"))
                                             {
-                                                Emailerrormessage1 = "Access to the path is denied.";
+                                                strErrorMessage = "Access to the path is denied.";
                                             }
-                                            sharpath1 += string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
-                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not declassify file. " + Emailerrormessage1, iSQLDateTime, "",
+                                            strErrorQuery += string.Format(@"INSERT INTO [tblErrorInfo] (ClassifierType, AgentServer, FilePath, ErrorMessage, errorTime, Criticality, FileServer, ProfileId)
+                                                            Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not declassify file. " + strErrorMessage, strSQLDateTime, "",
                                                           EscapeSqlValue(strFileServer), profileId, Environment.NewLine);
-                                            ExecuteCommand(sharpath1);
+                                            ExecuteCommand(strErrorQuery);
                                         }
                                     }
                                 }
@@ -3274,11 +3274,11 @@ namespace DDC_Extented
                         }
                     }
                 }
-                string strDelDDCfailedgft = global::PelneZa.Common.GetCurrentPath + "\\DelFailed";
+                string strDelFailedFolder = global::PelneZa.Common.GetCurrentPath + "\\DelFailed";
 
-                if (Directory.Exists(strDelDDCfailedgft))
+                if (Directory.Exists(strDelFailedFolder))
                 {
-                    foreach (var sFileName in Directory.EnumerateFiles(strDelDDCfailedgft, "*.tmp"))
+                    foreach (var sFileName in Directory.EnumerateFiles(strDelFailedFolder, "*.tmp"))
                     {
                         if (!this._DelfilesWaitingQueue.Value.Contains(sFileName))
                         {
