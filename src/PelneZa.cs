@@ -231,7 +231,7 @@ namespace DDC_Extented
                 FileInfo c = new FileInfo(str_FilePath);
                 if ((c.LastWriteTime - c.CreationTime).TotalSeconds < 60)
                 {
-                    return retValue = 1;
+                    return 1;
                 }
                 else if (DateTime.Now != c.LastWriteTime)
                 {
@@ -989,9 +989,7 @@ namespace DDC_Extented
 
                         if (objProfileExtended == null)
                         {
-                            string FIlePath = string.Empty;
-                            var filepath = classificationGroups.FirstOrDefault();
-                            FIlePath = filepath.Key;
+                            string FIlePath = classificationGroups.FirstOrDefault().Key;
 
                             System.DateTime today = System.DateTime.Now;
                             string strSQLDateTime = today.ToString("yyyy") + "-" + today.ToString("MM") + "-" + today.ToString("dd") + " " + today.ToString("HH") + ":" + today.ToString("mm") + ":" + today.ToString("ss");
@@ -1316,7 +1314,6 @@ namespace DDC_Extented
                             }
                             else if (Linux_Drive_Index == 0)
                             {
-                                int Path_length = SharesAvailable.Path.Length;
                                 LogicalPath = SharesAvailable.Path.Substring(Linux_Drive_Index + 1);
                             }
                             objUnixShareInfo.ShareName = SharesAvailable.NetName;
@@ -1387,9 +1384,7 @@ namespace DDC_Extented
                 }
                 catch (Exception Err) { }
 
-                WindowsIdentity oIdentity = WindowsIdentity.GetCurrent();
-                IntPtr pExistingTokenHandle = new IntPtr(0);
-                pExistingTokenHandle = IntPtr.Zero;
+                IntPtr pExistingTokenHandle = IntPtr.Zero;
                 Connection Connection = new Connection();
                 ErrorDetail objErrorDetail = new ErrorDetail();
                 string result = "";
@@ -1440,10 +1435,6 @@ namespace DDC_Extented
             {
                 if (objReclassifySelected != null)
                 {
-                    XmlWriterSettings xmlWriterSetting = new XmlWriterSettings();
-                    xmlWriterSetting.Indent = false;
-                    xmlWriterSetting.NewLineHandling = NewLineHandling.None;
-
                     var profiles = from prof in objReclassifySelected.ClassificationDetails.ToList()
                                    group prof by prof.ProfileId;
 
@@ -1493,10 +1484,6 @@ namespace DDC_Extented
             {
                 if (objReclassifySelected != null)
                 {
-                    XmlWriterSettings xmlWriterSetting = new XmlWriterSettings();
-                    xmlWriterSetting.Indent = false;
-                    xmlWriterSetting.NewLineHandling = NewLineHandling.None;
-
                     var profiles = from prof in objReclassifySelected.ClassificationDetails.ToList()
                                    group prof by prof.ProfileId;
 
@@ -1546,10 +1533,6 @@ namespace DDC_Extented
             {
                 if (objReclassifySelected != null)
                 {
-                    XmlWriterSettings xmlWriterSetting = new XmlWriterSettings();
-                    xmlWriterSetting.Indent = false;
-                    xmlWriterSetting.NewLineHandling = NewLineHandling.None;
-
                     var profiles = from prof in objReclassifySelected.ClassificationDetails.ToList()
                                    group prof by prof.ProfileId;
 
@@ -1699,7 +1682,6 @@ namespace DDC_Extented
                     string[] filesharePath = sharePath.Split('\\');
                     bool isMatch = false;
                     string shareVsFIleServerPath = string.Empty;
-                    string ReclaFilePath = string.Empty;
                     for (int iShareRelatedPath = 0; iShareRelatedPath < filesharePath.Length; iShareRelatedPath++)
                     {
                         if (!string.IsNullOrEmpty(filesharePath[iShareRelatedPath]))
@@ -1755,8 +1737,7 @@ namespace DDC_Extented
 
                 //So as last option we shall try to covert sharefolder.Server ip to 
                 //hostname and check if it matches wth FileServer from XML.
-                string strSharePath = sharePath;
-                string[] strShareFolderPathParts = strSharePath.TrimStart('\\').Split('\\');
+                string[] strShareFolderPathParts = sharePath.TrimStart('\\').Split('\\');
                 string[] strUncFolderPathParts = fileFolderPath.TrimStart('\\').Split('\\');
                 int compareLen = (strShareFolderPathParts.Length < strUncFolderPathParts.Length ? strShareFolderPathParts.Length : strUncFolderPathParts.Length);
                 for (int i = 0; i < compareLen; i++)
@@ -1918,7 +1899,6 @@ namespace DDC_Extented
                                     if (objProfile == null) objProfile = new List<Profile>();
                                     objProfile.Add(objTmpProfile);
                                 }
-                                xmlSerializer = null;
                             }
                             dtProfiles.Dispose();
                         }
@@ -1942,10 +1922,6 @@ namespace DDC_Extented
             {
                 if (objDeclassifySelected != null)
                 {
-                    XmlWriterSettings xmlWriterSetting = new XmlWriterSettings();
-                    xmlWriterSetting.Indent = false;
-                    xmlWriterSetting.NewLineHandling = NewLineHandling.None;
-
                     var profiles = from prof in objDeclassifySelected.ClassificationDetails.ToList()
                                    group prof by prof.ProfileId;
 
@@ -2000,7 +1976,7 @@ namespace DDC_Extented
                         }
                         else
                         {
-                            this.WriteErrorLog("Exchange ", "Profile Object is null " + strProfileId.ToString());
+                            this.WriteErrorLog("Exchange ", "Profile Object is null " + strProfileId);
                             foreach(var RequestGrp in profile.ToList().GroupBy(x => x.MailPath))
                             {
                                 ClassificationRequest curFile = RequestGrp.FirstOrDefault();
@@ -2031,10 +2007,6 @@ namespace DDC_Extented
             {
                 if (objReclassifySelected != null)
                 {
-                    XmlWriterSettings xmlWriterSetting = new XmlWriterSettings();
-                    xmlWriterSetting.Indent = false;
-                    xmlWriterSetting.NewLineHandling = NewLineHandling.None;
-
                     var profiles = from prof in objReclassifySelected.ClassificationDetails.ToList()
                                    group prof by prof.ProfileId;
 
@@ -2088,7 +2060,7 @@ namespace DDC_Extented
                         }
                         else
                         {
-                            this.WriteErrorLog("Exchange ", "Profile Object is null " + strProfileId.ToString());
+                            this.WriteErrorLog("Exchange ", "Profile Object is null " + strProfileId);
                             foreach (var RequestGrp in profile.ToList().GroupBy(x => x.MailPath))
                             {
                                 ClassificationRequest curFile = RequestGrp.FirstOrDefault();
@@ -2119,10 +2091,6 @@ namespace DDC_Extented
             {
                 if (objDeclassifySelected != null)
                 {
-                    XmlWriterSettings xmlWriterSetting = new XmlWriterSettings();
-                    xmlWriterSetting.Indent = false;
-                    xmlWriterSetting.NewLineHandling = NewLineHandling.None;
-
                     var profiles = from prof in objDeclassifySelected.ClassificationDetails.ToList()
                                    group prof by prof.ProfileId;
 
@@ -2171,10 +2139,6 @@ namespace DDC_Extented
             {
                 if (objDeclassifySelected != null)
                 {
-                    XmlWriterSettings xmlWriterSetting = new XmlWriterSettings();
-                    xmlWriterSetting.Indent = false;
-                    xmlWriterSetting.NewLineHandling = NewLineHandling.None;
-
                     var profiles = from prof in objDeclassifySelected.ClassificationDetails.ToList()
                                    group prof by prof.ProfileId;
 
@@ -2223,10 +2187,6 @@ namespace DDC_Extented
             {
                 if (objDeclassifySelected != null)
                 {
-                    XmlWriterSettings xmlWriterSetting = new XmlWriterSettings();
-                    xmlWriterSetting.Indent = false;
-                    xmlWriterSetting.NewLineHandling = NewLineHandling.None;
-
                     var profiles = from prof in objDeclassifySelected.ClassificationDetails.ToList()
                                    group prof by prof.ProfileId;
 
@@ -2399,7 +2359,7 @@ namespace DDC_Extented
                                 }
                                 catch (Exception err)
                                 {
-                                    WriteErrorLog("DeClassification", "GetFileUncPath : " + err.Message.ToString());
+                                    WriteErrorLog("DeClassification", "GetFileUncPath : " + err.Message);
                                     if (err.Message.Contains("The RPC server is unavailable"))
                                     {
                                         DateTime CurrentDateTime = DateTime.Now;
@@ -2520,9 +2480,7 @@ namespace DDC_Extented
                                 }
                                 if (bIsMakeConnection)
                                 {
-                                    WindowsIdentity oIdentity = WindowsIdentity.GetCurrent();
-                                    IntPtr pExistingTokenHandle = new IntPtr(0);
-                                    pExistingTokenHandle = IntPtr.Zero;
+                                    IntPtr pExistingTokenHandle = IntPtr.Zero;
 
                                     string DomainName = "";
 
@@ -2575,7 +2533,7 @@ namespace DDC_Extented
                                                             Values (N'{0}', N'{1}', N'{2}', N'{3}', N'{4}', N'{5}', N'{6}', {7}) {8}", "RC", Environment.MachineName, EscapeSqlValue(classificationGroup.Key), "Could not declassify file. File server is unavailable.", strSQLDateTime, "",
                                                             EscapeSqlValue(strFileServer), profileId, Environment.NewLine);
                                 ExecuteCommand(query);
-                                WriteErrorLog("DeClassification", "Logon Error : " + Err1.Message.ToString());
+                                WriteErrorLog("DeClassification", "Logon Error : " + Err1.Message);
                                 continue;
                             }
 
@@ -2762,7 +2720,6 @@ namespace DDC_Extented
 
                                                 if (hasMonetaryValue)
                                                 {
-                                                    strLpComp = string.Empty;
                                                     strLpComp = "<crm><cps>";
                                                     long n_Rlevel = 0, n_Mvalue = 0, Totalcount = 0;
                                                     List<string> List_Of_Templates = new List<string>();
@@ -2803,7 +2760,6 @@ namespace DDC_Extented
                                                     objXmlSerializerNamespaces.Add(string.Empty, string.Empty);
                                                     xmlSerializerPatternCollection.Serialize(xmlWriter1, objPatternCollection);
 
-                                                    strLpDdc = stringWriter1.ToString();
                                                     strLpDdc = stringWriter1.ToString().Replace("xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"", "").Replace("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", "").Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>", "").Replace("<ps  >", "<ps>").Trim();
                                                     while (strLpDdc.Contains("<pr>"))
                                                     {
@@ -2815,7 +2771,7 @@ namespace DDC_Extented
                                             long objPatternCount = 0, totalMonetaryValue = 0, totalRisklevel = 0;
                                             string tmpContentType = "";
                                             string tmpcount = "", tmpMonetaryValue = "", tmpRisklevel = "";
-                                            string tmpListPatterns = "", tmpListTemplates = "";
+                                            string tmpListTemplates = "";
                                             List<string> tmpTemplatesList = new List<string>();
                                             List<string> String_Found_Templates = new List<string>();
                                             foreach (PatternDDC objPatternDDC in objPatternCollection.Patterns)
@@ -3102,7 +3058,6 @@ namespace DDC_Extented
 
         public string GetIPorHost(String strHost)
         {
-            string obj = strHost;
             try
             {
                 if (bIsIPAddress(strHost))
@@ -3119,7 +3074,7 @@ namespace DDC_Extented
             catch (Exception err)
             {
             }
-            return obj;
+            return strHost;
         }
 
         public bool bIsIPAddress(string strHost)
@@ -3127,7 +3082,7 @@ namespace DDC_Extented
             bool isPresent = false;
             try
             {
-                IPAddress ipObject = IPAddress.Parse(strHost);
+                IPAddress.Parse(strHost);
                 isPresent = true;
             }
             catch
@@ -3224,7 +3179,6 @@ namespace DDC_Extented
                     string[] filesharePath = sharePath.Split('\\');
                     bool isMatch = false;
                     string shareVsFIleServerPath = string.Empty;
-                    string ReclaFilePath = string.Empty;
                     for (int iShareRelatedPath = 0; iShareRelatedPath < filesharePath.Length; iShareRelatedPath++)
                     {
                         if (!string.IsNullOrEmpty(filesharePath[iShareRelatedPath]))
@@ -3302,18 +3256,17 @@ namespace DDC_Extented
         {
             string strConnString = string.Empty;
             SqlConnectionStringBuilder objSqlConnectionStringBuilder = new SqlConnectionStringBuilder();
-            string DBPath = global::PelneZa.Common.GetCurrentPath + "\\dbinfo.dat";
             //Before any file-server profile was used, the central database is that of a loaded profile.
             XMLManager.Profile objProfile = m_ObjProfileExt ?? this._profileInfo.Value.FirstOrDefault();
             if (objProfile != null)
             {
-                string[] sArray = System.Text.RegularExpressions.Regex.Split(objProfile.DBConnectionString.ToString(), "</");
+                string[] sArray = Regex.Split(objProfile.DBConnectionString, "</");
 
-                string server = System.Linq.Enumerable.LastOrDefault(System.Text.RegularExpressions.Regex.Split(sArray[0], ">"));
-                string database = System.Linq.Enumerable.LastOrDefault(System.Text.RegularExpressions.Regex.Split(sArray[1], ">"));
-                string userID = System.Linq.Enumerable.LastOrDefault(System.Text.RegularExpressions.Regex.Split(sArray[2], ">"));
-                string password = System.Linq.Enumerable.LastOrDefault(System.Text.RegularExpressions.Regex.Split(sArray[3], ">"));
-                string windowLogin = System.Linq.Enumerable.LastOrDefault(System.Text.RegularExpressions.Regex.Split(sArray[4], ">"));
+                string server = Regex.Split(sArray[0], ">").LastOrDefault();
+                string database = Regex.Split(sArray[1], ">").LastOrDefault();
+                string userID = Regex.Split(sArray[2], ">").LastOrDefault();
+                string password = Regex.Split(sArray[3], ">").LastOrDefault();
+                string windowLogin = Regex.Split(sArray[4], ">").LastOrDefault();
 
                 if (sArray.Length > 3)
                 {
@@ -3336,16 +3289,15 @@ namespace DDC_Extented
         {
             string strConnString = string.Empty;
             SqlConnectionStringBuilder objSqlConnectionStringBuilder = new SqlConnectionStringBuilder();
-            string DBPath = global::PelneZa.Common.GetCurrentPath + "\\dbinfo.dat";
             if (ObjProfile != null)
             {
-                string[] sArray = System.Text.RegularExpressions.Regex.Split(ObjProfile.DBConnectionString.ToString(), "</");
+                string[] sArray = Regex.Split(ObjProfile.DBConnectionString, "</");
 
-                string server = System.Linq.Enumerable.LastOrDefault(System.Text.RegularExpressions.Regex.Split(sArray[0], ">"));
-                string database = System.Linq.Enumerable.LastOrDefault(System.Text.RegularExpressions.Regex.Split(sArray[1], ">"));
-                string userID = System.Linq.Enumerable.LastOrDefault(System.Text.RegularExpressions.Regex.Split(sArray[2], ">"));
-                string password = System.Linq.Enumerable.LastOrDefault(System.Text.RegularExpressions.Regex.Split(sArray[3], ">"));
-                string windowLogin = System.Linq.Enumerable.LastOrDefault(System.Text.RegularExpressions.Regex.Split(sArray[4], ">"));
+                string server = Regex.Split(sArray[0], ">").LastOrDefault();
+                string database = Regex.Split(sArray[1], ">").LastOrDefault();
+                string userID = Regex.Split(sArray[2], ">").LastOrDefault();
+                string password = Regex.Split(sArray[3], ">").LastOrDefault();
+                string windowLogin = Regex.Split(sArray[4], ">").LastOrDefault();
 
                 if (sArray.Length > 3)
                 {
